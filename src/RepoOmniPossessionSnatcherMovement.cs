@@ -1,6 +1,5 @@
 using BepInEx;
 using HarmonyLib;
-using HarmonyLib.Tools;
 using Photon.Pun;
 using Photon.Realtime;
 using System;
