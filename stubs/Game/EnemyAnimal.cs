@@ -1,0 +1,18 @@
+// Stand-in for the game's EnemyAnimal, written from the plug-in's calls.
+using System.Runtime.CompilerServices;
+using Photon.Pun;
+using UnityEngine;
+
+public class EnemyAnimal : MonoBehaviour
+{
+    public enum State { Idle, Roam, PlayerNotice, WreakHavoc, Leap }
+    public State currentState;
+    public bool stateImpulse;
+    public float stateTimer;
+    public EnemyAnimalAnim enemyAnimalAnim;
+    [MethodImpl(MethodImplOptions.NoInlining)] private void Update() { if (currentState == State.Idle) UpdateState(State.Roam); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateState(State _state) { currentState = _state; stateImpulse = true; stateTimer = 0f; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateStateRPC(State _state) { currentState = _state; }
+}
+
+public class EnemyAnimalAnim : MonoBehaviour { }
