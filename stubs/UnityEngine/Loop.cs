@@ -13,11 +13,8 @@ namespace UnityEngine
         public static float deltaTime => Step;
         public static float fixedDeltaTime => Step;
         public static float unscaledDeltaTime => Step;
-        public static float smoothDeltaTime => Step;
         public static float time { get; internal set; }
-        public static float fixedTime => time;
         public static float unscaledTime => time;
-        public static float timeSinceLevelLoad => time;
         public static float realtimeSinceStartup => time;
         public static int frameCount { get; internal set; }
     }
@@ -40,7 +37,6 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isPlaying => true;
-        public static bool isEditor => false;
     }
 
     public static class Screen
@@ -100,7 +96,7 @@ namespace UnityEngine
     public static class EngineHost
     {
         public static int FrameCount => Time.frameCount;
-        public static IReadOnlyList<string> GuiTexts => GUI.drawn;
+        public static IReadOnlyList<string> GuiTexts => GUI.drawn.ToArray();
 
         public static void SetInput(IEnumerable<KeyCode> held, float mouseX, float mouseY) => Input.Set(held, mouseX, mouseY);
         public static void Click(string text) => GUI.clicks.Add(text);
