@@ -54,6 +54,7 @@ public partial class EnemyHealth : MonoBehaviour
 {
     public int health = 100;
     public void Hurt(int _damage, Vector3 _hurtDirection) { health -= _damage; }
+    public void Damage(float _damage) { health -= Mathf.RoundToInt(_damage); }
 }
 
 public partial class EnemyHealthBar : MonoBehaviour { }
@@ -86,6 +87,7 @@ public partial class PlayerHealth : MonoBehaviour
     public bool godMode;
     public int health = 100;
     public void Hurt(int _damage, bool _savingGrace, int _enemyIndex = -1) { if (!godMode) health -= _damage; }
+    public void Damage(float _damage) { if (!godMode) health -= Mathf.RoundToInt(_damage); }
 }
 
 public partial class PlayerTumble : MonoBehaviour
