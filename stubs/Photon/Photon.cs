@@ -62,7 +62,7 @@ namespace Photon.Pun
         public static bool IsMasterClient => LocalPlayer == MasterClient;
         // Every RPC sent, for the host's trace: view ID, method, target, arguments.
         public static readonly List<(int viewId, string method, RpcTarget target, object[] args)> SentRpcs = new();
-        public static event Action<string> RpcSent;
+        public static Action<string> RpcSent;
 
         // Host hook (not part of PUN): a room with this client (actor 1) as master and `others` more players.
         public static void HostStartRoom(int others)
