@@ -94,9 +94,9 @@ public partial class PlayerTumble : MonoBehaviour
 {
     public Rigidbody rb;
     public bool isTumbling;
-    public float tumbleOverrideTime;
+    public float tumbleOverrideTimer;
     public void TumbleRequest(bool _isTumbling, bool _playerInput) { isTumbling = _isTumbling; }
-    public void TumbleOverrideTime(float _time) { tumbleOverrideTime = _time; }
+    public void TumbleOverrideTime(float _time) { tumbleOverrideTimer = _time; }
 }
 
 public partial class PlayerController : MonoBehaviour
