@@ -21,7 +21,7 @@ public class EnemyDuck : MonoBehaviour
     public Transform headLookAtTarget;
     public SpringQuaternion headLookAtSpring = new SpringQuaternion();
     public int idleBreakers;
-    [MethodImpl(MethodImplOptions.NoInlining)] private void Update() { if (currentState == State.Idle) UpdateState(State.Roam); }
+    [MethodImpl(MethodImplOptions.NoInlining)] private void Update() { stateTimer += Time.deltaTime; if (currentState == State.Idle) UpdateState(State.Roam); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateState(State _state) { currentState = _state; stateImpulse = true; stateTimer = 0f; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateStateRPC(State _state) { currentState = _state; }
     public void UpdatePlayerTargetRPC(int _photonViewID) { var v = PhotonView.Find(_photonViewID); playerTarget = v != null ? v.GetComponent<PlayerAvatar>() : null; }

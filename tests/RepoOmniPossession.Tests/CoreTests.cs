@@ -166,11 +166,14 @@ namespace RepoOmniPossession.Tests
         [Fact]
         public void OwnUpdateAndNativeStateRpcStopWhileTheModsRpcPasses()
         {
-            Open("Duck");
+            Open("Duck", "Duck");
             var duck = level.Enemies["Duck"].GetComponent<EnemyDuck>();
+            var free = level.Enemies["Duck2"].GetComponent<EnemyDuck>();
             Possess("Duck");
-            duck.currentState = EnemyDuck.State.Idle;
+            float possessedTimer = duck.stateTimer, freeTimer = free.stateTimer;
             level.Frames(5);
+            Assert.Equal(possessedTimer, duck.stateTimer);
+            Assert.True(free.stateTimer > freeTimer);
             Assert.Equal(EnemyDuck.State.Idle, duck.currentState);
             var view = duck.GetComponent<PhotonView>();
             view.RPC("UpdateStateRPC", RpcTarget.All, EnemyDuck.State.ChaseTowards);

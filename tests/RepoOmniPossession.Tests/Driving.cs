@@ -25,7 +25,7 @@ namespace RepoOmniPossession.Tests
         protected GameObject Possess(string name)
         {
             level.Click("Possess " + name);
-            level.Frames(1);
+            level.Frames(2);
             Assert.True(OmniPossessionManager.IsPossessed);
             return OmniPossessionManager.CurrentEnemyObject;
         }
@@ -33,7 +33,7 @@ namespace RepoOmniPossession.Tests
         protected void Exit()
         {
             level.Click("Exit possession");
-            level.Frames(1);
+            level.Frames(2);
             Assert.False(OmniPossessionManager.IsPossessed);
         }
 
