@@ -841,11 +841,6 @@ namespace RepoOmniPossession
                     f_rotationTarget?.SetValue(instance, PossessedDesiredRotation);
                 }
                 
-                if (instance.currentState != EnemySnatcher.State.TongueAttackTell && IsUsingDummyTongueTarget)
-                {
-                    IsUsingDummyTongueTarget = false;
-                }
-
                 if (instance.currentState == EnemySnatcher.State.TongueAttackTell)
                 {
                     if (!(f_stateImpulse != null && (bool)f_stateImpulse.GetValue(instance)) && f_stateTimerMax != null)

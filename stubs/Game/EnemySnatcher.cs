@@ -64,6 +64,8 @@ public class EnemySnatcher : MonoBehaviour
     private State tongueAttackTellNextState = State.Hold, tongueReleaseNextState = State.Wander, tonguePhysObjectReleaseNextState = State.PhysObjThrow;
     private bool gallopHurtActive, lookUnderRigidbodyOverride;
     private float frustratedTimer;
+    private Vector3 tonguePoint;
+    private PlayerAvatar mountingRider;
 
     private void Awake()
     {
@@ -109,25 +111,117 @@ public class EnemySnatcher : MonoBehaviour
         if (loopBreathingOverrideTimer > 0f) loopBreathingOverrideTimer -= Time.deltaTime;
         if (loopRoamSingOverrideTimer > 0f) loopRoamSingOverrideTimer -= Time.deltaTime;
     }
-    private void CeilingStateTick() { if (ceilingState == CeilingState.GoingUp) ceilingState = CeilingState.Attached; }
+    // The body climbs to hang 2 below the ceiling point once the charge is over, stays there while attached
+    // (dropping after the minimum stay), and falls again otherwise.
+    private void CeilingStateTick()
+    {
+        Rigidbody body = enemy.Rigidbody.rb;
+        Vector3 hang = ceilingPoint + Vector3.down * 2f;
+        body.useGravity = ceilingState != CeilingState.GoingUp && ceilingState != CeilingState.Attached;
+        if (ceilingState == CeilingState.GoingUp && currentState != State.JumpCharge)
+        {
+            body.velocity = Vector3.zero;
+            body.position = Vector3.MoveTowards(body.position, hang, 12f * Time.deltaTime);
+            if (body.position == hang) ceilingState = CeilingState.Attached;
+        }
+        else if (ceilingState == CeilingState.Attached)
+        {
+            body.position = new Vector3(body.position.x, hang.y, body.position.z);
+            body.velocity = new Vector3(body.velocity.x, 0f, body.velocity.z);
+            ceilingStateTimer += Time.deltaTime;
+            if (ceilingStateTimer > ceilingMinimumStayTime) CeilingDrop();
+        }
+    }
     private void TongueAttackCooldownTick() { }
     private void TonguePlayerGripSafetyTick() { }
     private void TonguePlayerCaptureLogic() { }
     private void JumpStateLogic() { }
-    private void HorseMovementTick() { }
+    private void HorseMovementTick() { RotationTrackVelocity(); }
     private void TonguePhysObjectGripSafetyTick() { }
+    // Every state but the free ones (Wander, Roam, CeilingLookAround) runs its time, then hands over to the
+    // next one, back to a free state in the end.
     private void StateMachine()
     {
-        bool free = currentState == State.Wander || currentState == State.Roam || currentState == State.CeilingLookAround;
-        if (!free && !stateImpulse && stateTimer >= stateTimerMax) UpdateState(State.Wander);
-        stateImpulse = false;
+        if (currentState == State.Wander || currentState == State.Roam || currentState == State.CeilingLookAround) return;
+        if (stateImpulse)
+        {
+            stateImpulse = false;
+            stateTimer = 0f;
+            if (currentState != State.JumpCharge) stateTimerMax = currentState == State.TongueAttackTell ? 0.5f : 0.3f;
+            if (currentState == State.TongueAttack) tonguePoint = PlayerPosition(playerTarget);
+            if (currentState == State.PhysObjThrow) physObjectThrowState = 0;
+            if (currentState == State.PlayerThrow) playerReleaseState = 0;
+            return;
+        }
+        switch (currentState)
+        {
+            case State.Hold: case State.DefensiveShake:
+                RotationTrackPlayer();
+                if (!PlayerTumbleReady() && playerTarget != null && playerTarget.tumble != null) playerTarget.tumble.TumbleRequest(true, false);
+                if (CheckRescued() || PlayerTargetLost()) { ReleaseGrabbedPlayer(); TongueCommandRelease(); UpdateState(State.Wander); }
+                return;
+            case State.PhysObjGrip: case State.PhysObjGripSlam:
+                RotationTrackPhysObject();
+                if (!TonguePhysObjectHoldActive()) { TonguePhysObjectGripBreak(); UpdateState(State.Wander); }
+                return;
+            case State.TongueAttackTell:
+                RotationTrackPlayer();
+                if (TongueAttackTellTargetLost()) { UpdateState(State.Wander); return; }
+                break;
+            case State.FrontPunchWindUp: case State.FrontPunchAttack:
+                if (PlayerTargetLost()) { UpdateState(State.Wander); return; }
+                break;
+        }
+        if (stateTimer < stateTimerMax) return;
+        switch (currentState)
+        {
+            case State.TongueAttackTell: UpdateState(State.TongueAttack); break;
+            case State.TongueAttack:
+                bool caught = TonguePointValid() && playerTarget != null && Vector3.Distance(playerTarget.transform.position, tonguePoint) < 1f;
+                tongueCommandState = caught ? 2 : 0;
+                UpdateState(caught ? tongueAttackTellNextState : State.Wander);
+                break;
+            case State.TongueChargeGrab:
+                tongueCommandState = 2;
+                UpdateState(tongueAttackTellNextState == State.PhysObjSlam ? State.PhysObjGripSlam : State.PhysObjGrip);
+                break;
+            case State.TonguePhysObjectRelease: UpdateState(tonguePhysObjectReleaseNextState); break;
+            case State.PhysObjThrow when physObjectThrowState < 2:
+                stateTimer = 0f;
+                if (++physObjectThrowState == 2 && tonguePhysObjectTarget != null && tonguePhysObjectTarget.rb != null) tonguePhysObjectTarget.rb.velocity = physObjectThrowDirection * 15f;
+                break;
+            case State.PlayerThrow when playerReleaseState == 0: playerReleaseState = 4; stateTimer = 0f; break;
+            case State.PlayerThrow when playerReleaseState == 4:
+                if (!TonguePlayerFlingReady()) break;
+                PlayerReleaseImpulsePrepare();
+                Rigidbody thrown = playerTarget.GetComponent<Rigidbody>();
+                if (thrown != null) thrown.velocity = playerReleaseImpulse;
+                playerReleaseState = 1;
+                stateTimer = 0f;
+                break;
+            case State.PhysObjThrow: case State.PlayerThrow:
+                TongueCommandRelease();
+                ReleaseGrabbedPlayer();
+                tonguePhysObjectTarget = null;
+                UpdateState(tongueReleaseNextState);
+                break;
+            case State.JumpCharge: JumpStart(); break;
+            case State.JumpInAir: case State.CeilingFall:
+                if (Physics.Raycast(enemy.Rigidbody.rb.position + Vector3.up * 0.1f, Vector3.down, 0.2f, LayerMask.GetMask("Default"))) UpdateState(currentState == State.JumpInAir ? State.JumpLand : State.Wander);
+                break;
+            case State.JumpLand: UpdateState(jumpReturnState); break;
+            case State.FrontPunchWindUp: UpdateState(State.FrontPunchAttack); break;
+            case State.FrontPunchAttack: UpdateState(playerTarget != null ? State.FrontPunchCommit : State.AttackPlayerMissed); break;
+            case State.BackKickWindUp: UpdateState(State.BackKickAttack); break;
+            default: UpdateState(State.Wander); break;
+        }
     }
     private void LookUnderAttackTick() { }
     private void TongueAttackCrouchTick() { if (tongueAttackCrouchTimer > 0f) tongueAttackCrouchTimer -= Time.deltaTime; }
     private void PlayLoopSoundLogic() { }
     private void HorseAgentSpeedApply() { }
     private void TongueAttachConfirmLogic() { }
-    private void RotationSpringApply() { transform.rotation = rotationTarget; }
+    private void RotationSpringApply() { transform.rotation = rotationTarget; enemy.Rigidbody.rb.MoveRotation(rotationTarget); }
     private void CeilingMovementOverride() { }
 
     // Actions and queries the controller calls by name.
@@ -158,13 +252,24 @@ public class EnemySnatcher : MonoBehaviour
         UpdateState(State.JumpCharge);
         return true;
     }
-    private void RiderEjectKick() { }
-    private bool MountingRiderClaimed() => false;
-    private bool TryGetTargetedPlayerHeldItem(out PhysGrabObject _item) { _item = null; return false; }
+    private void RiderEjectKick() { mountingRider = null; UpdateState(State.BackKickAttack); }
+    private bool MountingRiderClaimed() => mountingRider != null;
+    private bool TryGetTargetedPlayerHeldItem(out PhysGrabObject _item) { _item = playerTarget != null ? playerTarget.GetComponentInChildren<PhysGrabObject>() : null; return _item != null; }
     private PlayerAvatar TongueHitPlayer(Collider _collider) => _collider != null ? _collider.GetComponentInParent<PlayerAvatar>() : null;
     private PhysGrabObject TongueHitPhysGrabObject(Collider _collider) => _collider != null ? _collider.GetComponentInParent<PhysGrabObject>() : null;
-    private void PlayerHoldOverride(float _force, float _offset) { playerHoldOverrideTimer = 0.1f; }
-    private void PhysObjectHoldOverride() { physObjectHoldOverrideTimer = 0.1f; }
+    // A hold keeps the player, or the object, at the mouth.
+    private void PlayerHoldOverride(float _force, float _offset)
+    {
+        playerHoldOverrideTimer = 0.1f;
+        if (playerTarget != null) playerTarget.transform.position = mouthTransform.position + Vector3.up * _offset;
+    }
+    private void PhysObjectHoldOverride()
+    {
+        physObjectHoldOverrideTimer = 0.1f;
+        if (tonguePhysObjectTarget == null) return;
+        tonguePhysObjectTarget.Teleport(mouthTransform.position + mouthTransform.forward, mouthTransform.rotation);
+        if (tonguePhysObjectTarget.rb != null) tonguePhysObjectTarget.rb.velocity = Vector3.zero;
+    }
     private void TongueAttackCooldownsReset() { mainAttackCooldownTimer = 0f; tongueAttackRecoveryTimer = 0f; }
     private void TonguePhysObjectGripBreak() { tonguePhysObjectTarget = null; tongueCommandState = 0; }
     private void TongueCommandRelease() { tongueCommandState = 0; }
@@ -189,15 +294,31 @@ public class EnemySnatcher : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void PlayerReleaseImpulsePrepare() { playerReleaseImpulse = transform.forward * playerReleaseFlingForce; playerReleaseTorqueDirection = transform.right; }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void JumpStart() { jumpStartPosition = transform.position; UpdateState(State.JumpInAir); }
+    private void JumpStart()
+    {
+        // The launch: the agent goes ahead to the landing spot, the body leaves upward and follows it across.
+        Rigidbody body = enemy.Rigidbody.rb;
+        Vector3 across = jumpTargetPosition - body.position;
+        across.y = 0f;
+        if (!RecoveryJumpPathClear(across.normalized, jumpLaunchUp, jumpLaunchSide, out Vector3 force)) { UpdateState(jumpReturnState); return; }
+        transform.position = new Vector3(jumpTargetPosition.x, transform.position.y, jumpTargetPosition.z);
+        enemy.Rigidbody.OverrideFollowPosition(1f, Mathf.Max(3f, across.magnitude));
+        body.AddForce(Vector3.up * force.y, ForceMode.Impulse);
+        UpdateState(State.JumpInAir);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RotationTrackPlayer() { if (playerTarget != null) rotationTarget = Quaternion.LookRotation(playerTarget.transform.position - transform.position); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RotationTrackPhysObject() { if (tonguePhysObjectTarget != null) rotationTarget = Quaternion.LookRotation(tonguePhysObjectTarget.transform.position - transform.position); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void RotationTrackVelocity() { }
+    private void RotationTrackVelocity()
+    {
+        Vector3 v = enemy.Rigidbody.rb.velocity;
+        v.y = 0f;
+        if (v.sqrMagnitude > 0.01f) rotationTarget = Quaternion.LookRotation(v);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void CeilingDrop() { ceilingState = CeilingState.Fall; }
+    private void CeilingDrop() { ceilingState = CeilingState.Fall; UpdateState(State.CeilingFall); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool CeilingSupport(Vector3 _position, out Vector3 _point) { _point = Vector3.zero; return false; }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -209,9 +330,13 @@ public class EnemySnatcher : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TongueAttackTellTargetLost() => playerTarget == null && tonguePhysObjectTarget == null;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool TonguePointValid() => false;
+    private bool TonguePointValid() => Vector3.Distance(mouthTransform.position, tonguePoint) <= tongueWhipLength;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool RecoveryJumpPathClear(Vector3 _direction, float _up, float _side, out Vector3 _force) { _force = Vector3.zero; return false; }
+    private bool RecoveryJumpPathClear(Vector3 _direction, float _up, float _side, out Vector3 _force)
+    {
+        _force = _direction * _side + Vector3.up * _up;
+        return !Physics.Raycast(transform.position + Vector3.up, _direction, recoveryJumpDistance, LayerMask.GetMask("Default"));
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnVision() { UpdateState(State.Attack); }
     [MethodImpl(MethodImplOptions.NoInlining)]
