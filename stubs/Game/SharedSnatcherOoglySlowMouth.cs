@@ -68,6 +68,7 @@ public partial class PhysGrabObject : MonoBehaviour
     public float overrideZeroGravityTimer;
     public void OverrideZeroGravity(float _time) { overrideZeroGravityTimer = _time; }
     public void Teleport(Vector3 _position, Quaternion _rotation) { transform.position = _position; transform.rotation = _rotation; if (rb != null) { rb.position = _position; rb.rotation = _rotation; } }
+    private void Update() { centerPoint = transform.position; }
 }
 
 public partial class SpringQuaternion

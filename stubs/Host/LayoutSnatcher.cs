@@ -1,7 +1,7 @@
 // The snatcher's unit as SnatcherController expects it: the body (EnemyRigidbody + Rigidbody) on its own object
 // beside the snatcher, carrying the centre, the mouth and the mesh; the snatcher's own object (its transform is the
-// goal the body follows) keeps the agents and the jump; the visuals on a third object. A ceiling slab (level
-// geometry, outside the unit) hangs 4 m above it for the ceiling jump.
+// goal the body follows) keeps the agents and the jump; the visuals on a third object. Outside the unit, for its
+// jobs: a ceiling slab 4 m above it (the ceiling jump) and a crate ahead on its right (the tongue's grab).
 using UnityEngine;
 
 namespace Host
@@ -37,6 +37,11 @@ namespace Host
             var ceiling = new GameObject(go.name + " Ceiling");
             ceiling.transform.position = go.transform.position + Vector3.up * 4f;
             ceiling.AddComponent<BoxCollider>().size = new Vector3(10f, 0.2f, 10f);
+            var crate = new GameObject(go.name + " Crate") { layer = LayerMask.NameToLayer("PhysGrabObject") };
+            crate.transform.position = go.transform.TransformPoint(new Vector3(2f, 0.25f, 2f));
+            crate.AddComponent<BoxCollider>().size = Vector3.one * 0.5f;
+            crate.AddComponent<Rigidbody>();
+            crate.AddComponent<PhysGrabObject>();
         }
     }
 }

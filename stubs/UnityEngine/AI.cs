@@ -65,7 +65,7 @@ namespace UnityEngine.AI
         }
         public void Move(Vector3 offset) => transform.position += offset;
 
-        // One step: follow the path, or keep moving by a velocity set from outside.
+        // One step: follow the path, or move by a velocity set from outside, braking at the acceleration.
         internal void Step(float dt)
         {
             Vector3 pos = transform.position, move;
@@ -77,7 +77,7 @@ namespace UnityEngine.AI
                 vel = move / dt;
             }
             else if (hasPath) { vel = Vector3.zero; return; }
-            else move = vel * dt;
+            else { move = vel * dt; vel = Vector3.MoveTowards(vel, Vector3.zero, acceleration * dt); }
             if (move == Vector3.zero) return;
             Vector3 next = pos + move;
             if (NavMesh.SamplePosition(next, out var floor, 0.6f, NavMesh.AllAreas)) next.y = floor.position.y;
