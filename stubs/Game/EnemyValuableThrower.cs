@@ -14,12 +14,19 @@ public class EnemyValuableThrower : MonoBehaviour
     public int notices;
     private void Update()
     {
-        if (currentState == State.PickUpTarget && valuableTarget != null)
+        stateTimer += Time.deltaTime;
+        if (currentState == State.Idle && stateTimer > 3f) { currentState = State.GetValuable; stateTimer = 0f; }
+        if (currentState == State.PickUpTarget && valuableTarget != null && stateTimer > 0.5f)
         {
             var agent = GetComponent<UnityEngine.AI.NavMeshAgent>();
             if (agent != null) agent.enabled = false;
             currentState = State.TargetPlayer;
             stateImpulse = true;
+        }
+        if (currentState == State.TargetPlayer && valuableTarget != null)
+        {
+            valuableTarget.transform.position = transform.position + Vector3.up * 2f;
+            valuableTarget.rb.velocity = Vector3.zero;
         }
     }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateStateRPC(State _state) { currentState = _state; }

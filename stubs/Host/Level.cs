@@ -68,7 +68,7 @@ namespace Host
             capsule.center = new Vector3(0f, 0.9f, 0f);
             capsule.height = 1.8f;
             capsule.radius = 0.35f;
-            go.AddComponent<Rigidbody>();
+            go.AddComponent<PlayerTumble>().rb = go.AddComponent<Rigidbody>();
             go.AddComponent<PhotonView>().OwnerActorNr = actor;
             var avatar = go.AddComponent<PlayerAvatar>();
             avatar.isLocal = local;

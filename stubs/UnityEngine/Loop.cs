@@ -123,8 +123,8 @@ namespace UnityEngine
                 if (!b.started && b.isActiveAndEnabled) { b.started = true; Messages.Call(b, "Start"); }
             Pass("FixedUpdate");
             Physics.Simulate(Time.fixedDeltaTime);
-            AI.NavMeshAgent.Simulate(Time.deltaTime);
             Pass("Update");
+            AI.NavMeshAgent.Simulate(Time.deltaTime);
             Pass("LateUpdate");
             GUI.BeginPass();
             Pass("OnGUI");
