@@ -107,9 +107,10 @@ namespace RepoOmniPossession
                 
                 if (attackCooldown <= 0f)
                 {
-                    // Sends an RPC back to Follow. Because the check below runs in the same frame,
-                    // a click here can start the next attack at once.
+                    // Sends an RPC back to Follow, which stands for this frame unless a click here
+                    // starts the next attack at once.
                     TriggerStateChange("Follow", true);
+                    if (!Input.GetMouseButtonDown(0) && !Input.GetMouseButtonDown(1)) return;
                 }
             }
 

@@ -74,11 +74,11 @@ namespace RepoOmniPossession
             if (spinny == null) return;
 
             string stateStr = currentStateField?.GetValue(spinny)?.ToString().ToLower() ?? "";
-            // While the roulette sequence runs, input, movement, state writes and timer pinning
-            // are all skipped.
+            // While the roulette sequence or the cinematic runs, input, movement, state writes and
+            // timer pinning are all skipped.
             bool isBusy = stateStr == "waitforroulette" || stateStr == "roulette" || 
                           stateStr == "rouletteendpause" || stateStr == "rouletteend" || 
-                          stateStr == "rouletteeffect" || stateStr == "closemouth";
+                          stateStr == "rouletteeffect" || stateStr == "closemouth" || stateStr == "cinematic";
 
             if (isBusy) return;
             

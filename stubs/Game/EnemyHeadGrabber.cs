@@ -19,4 +19,6 @@ public class EnemyHeadGrabber : MonoBehaviour
     public void AttackSetRPC(int _type) { attackType = _type; }
     public void IdleBreakerSetRPC(int _type) { idleBreakerType = _type; }
     public void UpdateHeadTargetActiveRPC(bool _active) { headTargetActive = _active; }
+    // The grabbed head is carried in front of the grabber, outside its Update.
+    private void LateUpdate() { if (headTargetActive && headTarget != null) headTarget.transform.position = transform.position + transform.forward; }
 }

@@ -18,10 +18,10 @@ public class EnemySpinny : MonoBehaviour
     private void Update()
     {
         if (currentState == State.Idle) { UpdateState(State.Roam); return; }
-        if (!RouletteGoingOn()) return;
+        if (!RouletteGoingOn() && currentState != State.Cinematic) return;
         if (stateImpulse) { stateImpulse = false; stateTimer = 0f; }
         stateTimer += Time.deltaTime;
-        if (stateTimer >= 0.5f) UpdateState(currentState == State.CloseMouth ? State.Idle : currentState + 1);
+        if (stateTimer >= 0.5f) UpdateState(currentState >= State.CloseMouth ? State.Idle : currentState + 1);
     }
     public void UpdateState(State _state) { currentState = _state; stateImpulse = true; stateTimer = 0f; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateStateRPC(State _state) { currentState = _state; }
