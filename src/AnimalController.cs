@@ -124,7 +124,7 @@ namespace RepoOmniPossession
                 animal.transform.position = targetPos;
                 // Re-sent every frame of the charge. SetAnimalState returns early when the state
                 // is already current, so no RPC goes out.
-                SetAnimalState("WreakHavoc");
+                if (!Input.GetKeyDown(KeyCode.Space) && !Input.GetMouseButtonDown(1)) SetAnimalState("WreakHavoc");
             }
             else if (inputDir.magnitude > 0.1f)
             {
@@ -140,9 +140,9 @@ namespace RepoOmniPossession
                     }
                 }
                 animal.transform.position = targetPos;
-                SetAnimalState("Roam");
+                if (!Input.GetKeyDown(KeyCode.Space) && !Input.GetMouseButtonDown(1)) SetAnimalState("Roam");
             }
-            else
+            else if (!Input.GetKeyDown(KeyCode.Space) && !Input.GetMouseButtonDown(1))
             {
                 SetAnimalState("Idle");
             }

@@ -83,11 +83,11 @@ namespace RepoOmniPossession
             if (moveDir.magnitude > 0.1f)
             {
                 boy.transform.position += moveDir * currentSpeed * Time.deltaTime;
-                // ActionTarget and IdleAway are only set while the left button is up, so the Annoy
-                // state set above is not overwritten in the same frame.
-                if (!Input.GetMouseButton(0)) SafeUpdateState(EnemyBirthdayBoy.State.ActionTarget);
+                // ActionTarget and IdleAway are only set while the left button, the right button and E
+                // are up, so the Annoy, Den or HideScenery state set above is not overwritten.
+                if (!Input.GetMouseButton(0) && !Input.GetMouseButton(1) && !Input.GetKey(KeyCode.E)) SafeUpdateState(EnemyBirthdayBoy.State.ActionTarget);
             }
-            else if (!Input.GetMouseButton(0))
+            else if (!Input.GetMouseButton(0) && !Input.GetMouseButton(1) && !Input.GetKey(KeyCode.E))
             {
                 SafeUpdateState(EnemyBirthdayBoy.State.IdleAway);
             }
