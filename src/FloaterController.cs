@@ -111,7 +111,6 @@ namespace RepoOmniPossession
                 if (postAttackTimer <= 0f) {
                     // Not skipped as a repeat, because the last state sent was Attack.
                     SendStateRPC("Idle");
-                    isCharging = false;
                 }
                 floater.SendMessage("FloatingAnimation", SendMessageOptions.DontRequireReceiver);
             }

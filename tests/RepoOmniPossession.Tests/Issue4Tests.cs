@@ -120,10 +120,15 @@ namespace RepoOmniPossession.Tests
             Assert.Equal(EnemyFloater.State.DelayAttack, floater.currentState);
             level.Frames(5);
             Assert.Equal(EnemyFloater.State.Attack, floater.currentState);
-            level.Frames(115);
-            Assert.Equal(EnemyFloater.State.Attack, floater.currentState);
-            level.Frames(10);
+            // A charge begun while the 2 s run outlasts them: its release starts the next delay.
+            level.Frames(1, KeyCode.Mouse0);
+            Assert.Equal(EnemyFloater.State.ChargeAttack, floater.currentState);
+            level.Frames(110, KeyCode.Mouse0);
+            Assert.Equal(EnemyFloater.State.ChargeAttack, floater.currentState);
+            level.Frames(15, KeyCode.Mouse0);
             Assert.Equal(EnemyFloater.State.Idle, floater.currentState);
+            level.Frames(1);
+            Assert.Equal(EnemyFloater.State.DelayAttack, floater.currentState);
             Exit();
             Assert.False(floater.GetComponent<Rigidbody>().isKinematic);
             Assert.True(floater.GetComponent<NavMeshAgent>().enabled);
