@@ -132,21 +132,28 @@ namespace Host
         {
             traceOut = Output;
             traceHarmony = new Harmony("host.trace");
-            var prefix = new HarmonyMethod(typeof(Level).GetMethod(nameof(TracePrefix), BindingFlags.NonPublic | BindingFlags.Static)) { priority = Priority.Last };
+            var prefix = new HarmonyMethod(typeof(Level).GetMethod(nameof(TracePrefix), BindingFlags.NonPublic | BindingFlags.Static)) { priority = Priority.First };
+            var postfix = new HarmonyMethod(typeof(Level).GetMethod(nameof(TraceSkipped), BindingFlags.NonPublic | BindingFlags.Static));
             string[] messages = { "Awake", "Start", "Update", "FixedUpdate", "LateUpdate", "OnGUI", "OnDestroy" };
             foreach (Type t in typeof(Enemy).Assembly.GetTypes())
                 foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (m.IsAbstract || m.IsGenericMethodDefinition || m.IsSpecialName || messages.Contains(m.Name) || m.GetMethodBody() == null) continue;
-                    try { traceHarmony.Patch(m, prefix: prefix); } catch { }
+                    try { traceHarmony.Patch(m, prefix: prefix, postfix: postfix); } catch { }
                 }
         }
 
         private static TextWriter traceOut;
-        private static void TracePrefix(MethodBase __originalMethod, object __instance, object[] __args, bool __runOriginal)
+        private static void TracePrefix(MethodBase __originalMethod, object __instance, object[] __args)
         {
             string target = __instance is Component c ? " on " + c.name : "";
-            traceOut?.WriteLine("call " + __originalMethod.DeclaringType.Name + "." + __originalMethod.Name + "(" + string.Join(", ", __args.Select(Format)) + ")" + target + (__runOriginal ? "" : " [skipped]"));
+            traceOut?.WriteLine("call " + __originalMethod.DeclaringType.Name + "." + __originalMethod.Name + "(" + string.Join(", ", __args.Select(Format)) + ")" + target);
+        }
+
+        // A patch of the plug-in's that skipped the original is told after the call.
+        private static void TraceSkipped(MethodBase __originalMethod, bool __runOriginal)
+        {
+            if (!__runOriginal) traceOut?.WriteLine("  skipped by a patch: " + __originalMethod.DeclaringType.Name + "." + __originalMethod.Name);
         }
 
         private void Print(string line) => Output.WriteLine(line);
