@@ -90,9 +90,9 @@ namespace RepoOmniPossession
              float moveSpeed = baseSpeed * 4.5f; // Enhance speed for highly responsive possession control
              
              Rigidbody? rb = elsa.GetComponent<Rigidbody>();
-             // Size is read from the state name, so any state whose name contains "Big" counts as
-             // big.
-             bool isBig = elsa.currentState.ToString().Contains("Big");
+             // Size is read from the state name: any state whose name contains "Big" counts as
+             // big, except the shrink (as the camera counts it).
+             bool isBig = elsa.currentState.ToString().Contains("Big") && elsa.currentState.ToString() != "TransformBigToSmall";
 
              // Mouse Left Click: Toggle Transformation
              if (Input.GetMouseButtonDown(0))
@@ -105,6 +105,7 @@ namespace RepoOmniPossession
                  {
                      SetElsaStateAndForceTransform("TransformBigToSmall", false);
                  }
+                 isBig = !isBig;
              }
 
              // Mouse Right Click: Original Bark

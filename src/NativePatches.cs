@@ -106,9 +106,9 @@ namespace RepoOmniPossession
          static bool Prefix(EnemyElsa __instance)
          {
              if (__instance == null) return true;
-             // Elsa's Update is always skipped while possessed. Only TransformBigToSmall is timed
-             // here, by counting stateTimer down. At zero, the state is forced to IdleSmall with
-             // an impulse and sent to other clients. No other state gets a timer.
+             // Elsa's Update is always skipped while possessed. The two transform states are timed
+             // here, by counting stateTimer down. At zero, the state is forced to IdleSmall (shrink)
+             // or LookUnderBig (grow) with an impulse and sent to other clients.
              if (!OmniPossessionManager.HasEffectiveControl || OmniPossessionManager.CurrentEnemyObject != __instance.gameObject) return true;
              
              // Protect Transformation States!
@@ -119,7 +119,7 @@ namespace RepoOmniPossession
              if (stateField != null && timerField != null)
              {
                  object state = stateField.GetValue(__instance);
-                 if (state != null && state.ToString() == "TransformBigToSmall")
+                 if (state != null && (state.ToString() == "TransformBigToSmall" || state.ToString() == "TransformSmallToBig"))
                  {
                      float timer = (float)timerField.GetValue(__instance);
                      timer -= Time.deltaTime;
@@ -132,7 +132,7 @@ namespace RepoOmniPossession
                              // Parse ignores case. Any failure is swallowed and the state stays
                              // put. Because the timer keeps falling below zero, the switch is
                              // tried again every frame.
-                             object smallVal = Enum.Parse(stateField.FieldType, "IdleSmall", true);
+                             object smallVal = Enum.Parse(stateField.FieldType, state.ToString() == "TransformBigToSmall" ? "IdleSmall" : "LookUnderBig", true);
                              stateField.SetValue(__instance, smallVal);
                              
                              FieldInfo impField = t.GetField("stateImpulse", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);

@@ -34,6 +34,16 @@ public partial class EnemyRigidbody : MonoBehaviour
     public void OverrideFollowRotation(float _time, float _speed) { overrideFollowRotationTimer = _time; overrideFollowRotationSpeed = _speed; }
     public void StuckReset() { stuckResets++; }
     public void GrabRelease() { grabReleases++; }
+    // The body follows followTarget (the enemy's own transform) at the override speed; with gravity only across.
+    private void FixedUpdate()
+    {
+        if (rb == null || rb.isKinematic || followTarget == null) return;
+        float speed = overrideFollowPositionTimer > 0f ? overrideFollowPositionSpeed : 3f;
+        overrideFollowPositionTimer -= Time.fixedDeltaTime;
+        Vector3 v = Vector3.ClampMagnitude((followTarget.position - rb.position) / Time.fixedDeltaTime, speed);
+        if (gravity) v.y = rb.velocity.y;
+        rb.velocity = v;
+    }
 }
 
 public partial class EnemyNavMeshAgent : MonoBehaviour

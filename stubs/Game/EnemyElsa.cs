@@ -16,6 +16,6 @@ public class EnemyElsa : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateState(State _state) { currentState = _state; stateImpulse = true; stateTimer = 0f; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateStateRPC(State _state) { currentState = _state; }
     public void BarkRPC() { barks++; }
-    public void TransformSmallToBigRPC() { transform.localScale = Vector3.one * 2f; }
-    public void TransformBigToSmallRPC(bool _fast) { transform.localScale = Vector3.one; }
+    public void TransformSmallToBigRPC() { transform.localScale = Vector3.one * 2f; stateTimer = 1f; }
+    public void TransformBigToSmallRPC(bool _fast) { transform.localScale = Vector3.one; stateTimer = 1f; }
 }
