@@ -60,8 +60,9 @@ namespace RepoOmniPossession.Tests
             level.Frames(1);
             Vector3 start = body.position, fwd = CameraForward;
 
+            // The base goes 0.65 ahead of the body; the agent then moves it by the velocity the controller gave it.
             level.Frames(1, KeyCode.W);
-            Near(start + fwd * 0.65f, go.transform.position);
+            Near(start + fwd * (0.65f + 3.8f * Time.deltaTime), go.transform.position);
             Assert.Equal("Roam", State(s));
             Assert.Equal(3.8f, agent.speed, 2);
             Assert.Equal(3.8f, s.enemy.Rigidbody.overrideFollowPositionSpeed, 2);
@@ -81,7 +82,7 @@ namespace RepoOmniPossession.Tests
 
             Vector3 before = body.position, left = -Flat(level.Camera.transform.right).normalized;
             level.Frames(1, KeyCode.LeftControl, KeyCode.A);
-            Near(before + left * 0.6f, go.transform.position);
+            Near(before + left * (0.6f + 1.8f * Time.deltaTime), go.transform.position);
             Assert.Equal(1.8f, agent.speed, 2);
             Assert.True(F<float>(s, "tongueAttackCrouchTimer") >= 0.25f);
             Assert.True(F<bool>(s, "lookUnderRigidbodyOverride"));
