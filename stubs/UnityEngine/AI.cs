@@ -32,6 +32,7 @@ namespace UnityEngine.AI
     public class NavMeshAgent : Behaviour
     {
         Vector3 dest, vel;
+        int velocityFrame = -1;
         public float speed { get; set; } = 3.5f;
         public float acceleration { get; set; } = 8f;
         public float angularSpeed { get; set; } = 120f;
@@ -41,7 +42,7 @@ namespace UnityEngine.AI
         public bool isStopped { get; set; }
         public bool hasPath { get; private set; }
         public bool pathPending => false;
-        public Vector3 velocity { get => vel; set => vel = value; }
+        public Vector3 velocity { get => vel; set { vel = value; velocityFrame = Time.frameCount; } }
         public Vector3 desiredVelocity => hasPath && !isStopped ? Flat(dest - transform.position).normalized * speed : Vector3.zero;
         public Vector3 destination { get => dest; set => SetDestination(value); }
         public float remainingDistance => hasPath ? Flat(dest - transform.position).magnitude : 0f;
@@ -65,7 +66,8 @@ namespace UnityEngine.AI
         }
         public void Move(Vector3 offset) => transform.position += offset;
 
-        // One step: follow the path, or keep moving by a velocity set from outside.
+        // One step: follow the path, or move by a velocity set from outside, braking at the acceleration in the
+        // frames it is not set again.
         internal void Step(float dt)
         {
             Vector3 pos = transform.position, move;
@@ -77,7 +79,11 @@ namespace UnityEngine.AI
                 vel = move / dt;
             }
             else if (hasPath) { vel = Vector3.zero; return; }
-            else move = vel * dt;
+            else
+            {
+                if (velocityFrame != Time.frameCount) vel = Vector3.MoveTowards(vel, Vector3.zero, acceleration * dt);
+                move = vel * dt;
+            }
             if (move == Vector3.zero) return;
             Vector3 next = pos + move;
             if (NavMesh.SamplePosition(next, out var floor, 0.6f, NavMesh.AllAreas)) next.y = floor.position.y;
