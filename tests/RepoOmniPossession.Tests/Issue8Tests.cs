@@ -98,7 +98,7 @@ namespace RepoOmniPossession.Tests
         [Fact]
         public void SpaceJumpsAlongTheAimAndFClimbsToTheCeilingAndDrops()
         {
-            GameObject go = Drive();
+            Drive();
             Vector3 start = body.position, fwd = CameraForward;
             level.Frames(1, KeyCode.Space);
             Assert.Equal("JumpCharge", State(s));
@@ -164,7 +164,7 @@ namespace RepoOmniPossession.Tests
         [Fact]
         public void HoldingCarriesAndLeftClickThrowsAlongTheCamera()
         {
-            GameObject go = Drive(true);
+            Drive(true);
             PlayerAvatar other = level.OtherAvatar;
             Aim(other.transform.position);
             level.Frames(1, KeyCode.Mouse0);
