@@ -388,8 +388,8 @@ namespace RepoOmniPossession
 
             if (CheckDiveImpact(diveDir, out PlayerAvatar p, out Enemy e))
             {
-                if (p != null) lockedPlayer = p;
-                if (e != null) lockedEnemy = e;
+                lockedPlayer = p;
+                lockedEnemy = e;
                 EnterWrestlePhase();
             }
             else if (phaseTimer <= 0f)

@@ -64,7 +64,37 @@ public class EnemySlowMouth : MonoBehaviour
 
     private void LoopSounds() { }
     private void OverrideHideEnemy() { enemyHiddenTimer = Mathf.Max(enemyHiddenTimer, 0.1f); }
-    private void PlayerEffects() { }
+    // The game's side of the attack on the target: the flying mouth in Attack, the mouth on the target's visuals (a local
+    // part and the jaws others see) once Attached.
+    private void PlayerEffects()
+    {
+        if (playerTarget == null) return;
+        if (currentState == State.Attack && enemySlowMouthAttaching == null)
+        {
+            enemySlowMouthAttaching = new GameObject("EnemySlowMouthAttaching").AddComponent<EnemySlowMouthAttaching>();
+            enemySlowMouthAttaching.enemySlowMouth = this;
+        }
+        var visuals = playerTarget.playerAvatarVisuals;
+        if (currentState != State.Attached || visuals == null || visuals.GetComponentInChildren<EnemySlowMouthAttached>(true) != null) return;
+        var attached = new GameObject("EnemySlowMouthAttached").AddComponent<EnemySlowMouthAttached>();
+        attached.transform.SetParent(visuals.transform, false);
+        attached.enemySlowMouth = this;
+        attached.localParentTransform = Part(attached.transform, "Local", true);
+        attached.otherTopJawTransform = Part(attached.transform, "TopJaw", false);
+        attached.otherBotJawTransform = Part(attached.transform, "BotJaw", false);
+    }
+
+    private static Transform Part(Transform parent, string name, bool shown)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent, false);
+        var renderer = go.AddComponent<MeshRenderer>();
+        renderer.enabled = shown;
+        renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+        go.SetActive(shown);
+        return go.transform;
+    }
+
     private void AnimStateIdle() { if (enemySlowMouthAnim != null) enemySlowMouthAnim.animState = "Idle"; }
     private void AnimStatePuke() { if (enemySlowMouthAnim != null) enemySlowMouthAnim.animState = "Puke"; }
     private void AnimStateAttached() { if (enemySlowMouthAnim != null) enemySlowMouthAnim.animState = "Attached"; }
