@@ -19,6 +19,7 @@ namespace Host
             rb.useGravity = false;
             enemy.Rigidbody = mouth.enemyRigidbody = body.AddComponent<EnemyRigidbody>();
             mouth.enemyRigidbody.rb = rb;
+            mouth.enemyRigidbody.gravity = false;
             mouth.physGrabObject = body.AddComponent<PhysGrabObject>();
             mouth.followTarget = mouth.enemyRigidbody.followTarget = Child(go, "Follow Target", Vector3.up).transform;
             mouth.mouthTransform = Child(go, "Mouth", new Vector3(0f, 1f, 0.3f)).transform;

@@ -55,8 +55,9 @@ namespace RepoOmniPossession.Tests
             Assert.Equal(0.2f, enemy.NavMeshAgent.disableTimer);
 
             level.Frames(30, KeyCode.W, KeyCode.LeftShift, KeyCode.Space);
-            Assert.Equal(SlowMouthController.SprintMoveSpeed, body.linearVelocity.magnitude, 1);
+            Assert.Equal(SlowMouthController.SprintMoveSpeed, Vector3.Dot(body.linearVelocity, dir), 1);
             Assert.Equal(1.9f, mouth.followTarget.localPosition.y, 2);
+            Assert.True(body.position.y > 1.5f, "body " + body.position.y);
             level.Frames(1, KeyCode.R);
             Assert.Equal(10f, F<float>(mouth, "idleBreakerVOCooldown"));
             level.Frames(5, KeyCode.Mouse0);
