@@ -1,5 +1,5 @@
 // The host's layout of the Oogly unit: the enemy object's own Rigidbody as its body, driven by its physics controller,
-// a hurt collider on a child object (off until an attack), a teleport transform, its health, and the players' parts.
+// a hurt collider on a child object (off until an attack), a teleport transform and its health.
 using UnityEngine;
 
 namespace Host
@@ -18,7 +18,6 @@ namespace Host
             hurt.SetActive(false);
             oogly.teleportTransform = Child(go, "Teleport", Vector3.zero).transform;
             go.GetComponent<Enemy>().Health = go.AddComponent<EnemyHealth>();
-            PlayerParts();
         }
     }
 }

@@ -1,6 +1,5 @@
 // The host's layout of the SlowMouth unit: its physics body (EnemyRigidbody, Rigidbody, PhysGrabObject) on its own object
-// beside the enemy object, not under it; the follow target, mouth, animation object and spit under the enemy object; and
-// the players' visuals and tumble that the attach works on.
+// beside the enemy object, not under it; the follow target, mouth, animation object and spit under the enemy object.
 using UnityEngine;
 
 namespace Host
@@ -30,7 +29,6 @@ namespace Host
             mouth.enemyCollider = go.GetComponent<Collider>();
             enemy.NavMeshAgent = go.AddComponent<EnemyNavMeshAgent>();
             enemy.Health = go.AddComponent<EnemyHealth>();
-            PlayerParts();
         }
 
         private static GameObject Child(GameObject parent, string name, Vector3 at)
@@ -39,16 +37,6 @@ namespace Host
             go.transform.SetParent(parent.transform, false);
             go.transform.localPosition = at;
             return go;
-        }
-
-        // Each player's visuals (its renderer's object) and tumble, where no other layout gave them.
-        private static void PlayerParts()
-        {
-            foreach (var p in Object.FindObjectsOfType<PlayerAvatar>())
-            {
-                if (p.playerAvatarVisuals == null) p.playerAvatarVisuals = p.GetComponentInChildren<MeshRenderer>().gameObject.AddComponent<PlayerAvatarVisuals>();
-                if (p.tumble == null) p.tumble = p.gameObject.AddComponent<PlayerTumble>();
-            }
         }
     }
 }

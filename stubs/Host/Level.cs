@@ -77,6 +77,7 @@ namespace Host
             var body = new GameObject("Body");
             body.transform.SetParent(go.transform, false);
             body.AddComponent<MeshRenderer>();
+            avatar.playerAvatarVisuals = body.AddComponent<PlayerAvatarVisuals>();
             var voice = new GameObject("Voice Speaker");
             voice.transform.SetParent(go.transform, false);
             voice.transform.localPosition = new Vector3(0f, 1.6f, 0f);
