@@ -39,6 +39,15 @@ namespace RepoOmniPossession.Tests
 
         protected static T F<T>(object target, string field) => (T)Level.Field(target, field);
 
+        // The camera's heading on the floor.
+        protected Vector3 Heading
+        {
+            get { Vector3 f = level.Camera.transform.forward; f.y = 0f; return f.normalized; }
+        }
+
+        protected static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.02f) =>
+            Assert.True(Vector3.Distance(expected, actual) < tolerance, $"expected {expected}, got {actual}");
+
         protected static string State(Component enemy) => Level.Field(enemy, "currentState").ToString();
 
         public void Dispose() => level?.Dispose();

@@ -8,8 +8,6 @@ namespace RepoOmniPossession.Tests
 {
     public class Issue3Tests : Driving
     {
-        private Vector3 Heading() { Vector3 f = level.Camera.transform.forward; f.y = 0f; return f.normalized; }
-
         // Distance covered along the camera's flat heading; the sideways part stays nil.
         private float Along(Vector3 from, Vector3 to, Vector3 heading)
         {
@@ -36,7 +34,7 @@ namespace RepoOmniPossession.Tests
             EnemyRigidbody body = enemy.Rigidbody;
             Assert.True(enemy.MasterClient);
             Assert.False(go.GetComponent<EnemyHealthBar>().enabled);
-            Vector3 heading = Heading(), start = body.transform.position;
+            Vector3 heading = Heading, start = body.transform.position;
             level.Frames(30, KeyCode.W);
             Assert.Equal(EnemyDuck.State.Roam, duck.currentState);
             Assert.Equal(4.2f, body.overrideFollowPositionSpeed);
@@ -89,7 +87,7 @@ namespace RepoOmniPossession.Tests
             Open("Elsa");
             GameObject go = Possess("Elsa");
             var elsa = go.GetComponent<EnemyElsa>();
-            Vector3 heading = Heading(), start = go.transform.position;
+            Vector3 heading = Heading, start = go.transform.position;
             level.Frames(30, KeyCode.W);
             Assert.InRange(Along(start, go.transform.position, heading), 7.8f, 7.9f);
             Assert.Equal(EnemyElsa.State.RoamSmall, elsa.currentState);
@@ -148,7 +146,7 @@ namespace RepoOmniPossession.Tests
             GameObject go = Possess("SlowWalker");
             var walker = go.GetComponent<EnemySlowWalker>();
             var animator = go.GetComponent<Animator>();
-            Vector3 heading = Heading(), start = go.transform.position;
+            Vector3 heading = Heading, start = go.transform.position;
             level.Frames(30, KeyCode.W);
             Assert.InRange(Along(start, go.transform.position, heading), 0.7f, 0.8f);
             Assert.True(Vector3.Dot(go.transform.forward, heading) > 0.99f);
@@ -187,7 +185,7 @@ namespace RepoOmniPossession.Tests
             GameObject go = Possess("Hunter");
             var hunter = go.GetComponent<EnemyHunter>();
             EnemyRigidbody body = hunter.enemy.Rigidbody;
-            Vector3 heading = Heading(), start = go.transform.position;
+            Vector3 heading = Heading, start = go.transform.position;
             level.Frames(30, KeyCode.W);
             Assert.InRange(Along(start, go.transform.position, heading), 0.7f, 0.8f);
             Assert.Equal(EnemyHunter.State.Roam, hunter.currentState);
@@ -244,7 +242,7 @@ namespace RepoOmniPossession.Tests
             Open("BombThrower");
             GameObject go = Possess("BombThrower");
             var bomb = go.GetComponent<EnemyBombThrower>();
-            Vector3 heading = Heading(), start = go.transform.position;
+            Vector3 heading = Heading, start = go.transform.position;
             level.Frames(30, KeyCode.W);
             Assert.InRange(Along(start, go.transform.position, heading), 1.45f, 1.55f);
             Assert.Equal(EnemyBombThrower.State.Hunt, bomb.currentState);

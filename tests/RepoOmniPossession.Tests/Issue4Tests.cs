@@ -8,11 +8,6 @@ namespace RepoOmniPossession.Tests
 {
     public class Issue4Tests : Driving
     {
-        private Vector3 Ahead => Vector3.ProjectOnPlane(level.Camera.transform.forward, Vector3.up).normalized;
-
-        private static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.02f) =>
-            Assert.True(Vector3.Distance(expected, actual) < tolerance, $"expected {expected}, got {actual}");
-
         [Fact]
         public void BangWalksOntoAStepLightsTheFuseTalksAndTurnsWithTheCamera()
         {
@@ -21,7 +16,7 @@ namespace RepoOmniPossession.Tests
             step.transform.position = new Vector3(0f, 0.15f, 3f);
             step.AddComponent<BoxCollider>().size = new Vector3(2f, 0.3f, 2f);
             var bang = Possess("Bang").GetComponent<EnemyBang>();
-            Vector3 start = bang.transform.position, ahead = Ahead;
+            Vector3 start = bang.transform.position, ahead = Heading;
             level.Frames(60, KeyCode.W);
             Near(start + ahead * 3.5f + Vector3.up * 0.3f, bang.transform.position);
             Assert.Equal(EnemyBang.State.Move, bang.currentState);
@@ -60,7 +55,7 @@ namespace RepoOmniPossession.Tests
         {
             Open("Beamer");
             var beamer = Possess("Beamer").GetComponent<EnemyBeamer>();
-            Vector3 start = beamer.transform.position, ahead = Ahead;
+            Vector3 start = beamer.transform.position, ahead = Heading;
             level.Frames(30, KeyCode.W);
             Near(start + ahead * 1.75f, beamer.transform.position);
             Assert.Equal(EnemyBeamer.State.Roam, beamer.currentState);
@@ -102,7 +97,7 @@ namespace RepoOmniPossession.Tests
             Open("Floater");
             var floater = Possess("Floater").GetComponent<EnemyFloater>();
             int floats = floater.floatingFrames;
-            Vector3 start = floater.transform.position, ahead = Ahead;
+            Vector3 start = floater.transform.position, ahead = Heading;
             level.Frames(30, KeyCode.W);
             Near(new Vector3(start.x, 0.3f, start.z) + ahead * 1.6f, floater.transform.position);
             Assert.Equal(EnemyFloater.State.Roam, floater.currentState);
@@ -141,7 +136,7 @@ namespace RepoOmniPossession.Tests
             Open("Bowtie");
             var bowtie = Possess("Bowtie").GetComponent<EnemyBowtie>();
             Assert.Same(level.Avatar, bowtie.playerTarget);
-            Vector3 start = bowtie.transform.position, ahead = Ahead;
+            Vector3 start = bowtie.transform.position, ahead = Heading;
             level.Frames(30, KeyCode.W, KeyCode.LeftShift);
             Near(start + ahead * 2.25f, bowtie.transform.position);
             Assert.Equal(EnemyBowtie.State.Move, bowtie.currentState);
@@ -173,7 +168,7 @@ namespace RepoOmniPossession.Tests
         {
             Open("BirthdayBoy");
             var boy = Possess("BirthdayBoy").GetComponent<EnemyBirthdayBoy>();
-            Vector3 start = boy.transform.position, ahead = Ahead;
+            Vector3 start = boy.transform.position, ahead = Heading;
             level.Frames(30, KeyCode.W, KeyCode.LeftShift);
             Near(start + ahead * 2.625f, boy.transform.position);
             Assert.Equal(EnemyBirthdayBoy.State.ActionTarget, boy.currentState);
@@ -198,7 +193,7 @@ namespace RepoOmniPossession.Tests
             Open("Animal");
             var animal = Possess("Animal").GetComponent<EnemyAnimal>();
             var anim = animal.enemyAnimalAnim.GetComponent<Animator>();
-            Vector3 start = animal.transform.position, ahead = Ahead;
+            Vector3 start = animal.transform.position, ahead = Heading;
             level.Frames(30, KeyCode.W);
             Near(start + ahead * 3f, animal.transform.position);
             Assert.Equal(EnemyAnimal.State.Roam, animal.currentState);

@@ -9,8 +9,6 @@ namespace RepoOmniPossession.Tests
 {
     public class Issue5Tests : Driving
     {
-        private Vector3 Heading() { Vector3 f = level.Camera.transform.forward; f.y = 0f; return f.normalized; }
-
         // Moved `dist` (±2 %) along the camera's flat heading `dir`.
         private static void Moved(Vector3 from, Vector3 to, Vector3 dir, float dist)
         {
@@ -33,7 +31,7 @@ namespace RepoOmniPossession.Tests
             GameObject go = Possess("Tick");
             var tick = go.GetComponent<EnemyTick>();
             Assert.False(go.GetComponent<EnemyHealthBar>().enabled);
-            Vector3 dir = Heading(), at = go.transform.position;
+            Vector3 dir = Heading, at = go.transform.position;
             level.Frames(30, KeyCode.W);
             Moved(at, go.transform.position, dir, 2.5f);
             Assert.Equal("Roam", State(tick));
@@ -63,7 +61,7 @@ namespace RepoOmniPossession.Tests
             Open("HeadGrabber");
             GameObject go = Possess("HeadGrabber");
             var hg = go.GetComponent<EnemyHeadGrabber>();
-            Vector3 dir = Heading(), at = go.transform.position;
+            Vector3 dir = Heading, at = go.transform.position;
             level.Frames(30, KeyCode.W);
             Moved(at, go.transform.position, dir, 1.75f);
             Assert.Equal("Roam", State(hg));
@@ -164,7 +162,7 @@ namespace RepoOmniPossession.Tests
             Open(true, "Hidden");
             GameObject go = Possess("Hidden");
             var hid = go.GetComponent<EnemyHidden>();
-            Vector3 dir = Heading(), at = go.transform.position;
+            Vector3 dir = Heading, at = go.transform.position;
             level.Frames(30, KeyCode.W);
             Moved(at, go.transform.position, dir, 1.75f);
             Assert.Equal("Roam", State(hid));
@@ -203,7 +201,7 @@ namespace RepoOmniPossession.Tests
             Open("Shadow");
             GameObject go = Possess("Shadow");
             var sh = go.GetComponent<EnemyShadow>();
-            Vector3 dir = Heading(), at = go.transform.position;
+            Vector3 dir = Heading, at = go.transform.position;
             level.Frames(30, KeyCode.W);
             Moved(at, go.transform.position, dir, 2f);
             Assert.Equal("Follow", State(sh));
@@ -249,7 +247,7 @@ namespace RepoOmniPossession.Tests
             Open(true, "Spinny");
             GameObject go = Possess("Spinny");
             var sp = go.GetComponent<EnemySpinny>();
-            Vector3 dir = Heading(), at = go.transform.position;
+            Vector3 dir = Heading, at = go.transform.position;
             level.Frames(30, KeyCode.W);
             Moved(at, go.transform.position, dir, 2f);
             Assert.Equal("Roam", State(sp));

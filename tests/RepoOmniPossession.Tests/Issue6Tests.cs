@@ -10,12 +10,6 @@ namespace RepoOmniPossession.Tests
 {
     public class Issue6Tests : Driving
     {
-        // The camera's heading on the floor.
-        private Vector3 Heading
-        {
-            get { Vector3 f = level.Camera.transform.forward; f.y = 0f; return f.normalized; }
-        }
-
         // Something to hit: a collider with a health that takes Damage(float) and a free body.
         private static EnemyHealth Target(Vector3 at, float mass = 1f)
         {
@@ -30,9 +24,6 @@ namespace RepoOmniPossession.Tests
 
         private static bool Sent(string method, params object[] args) =>
             PhotonNetwork.SentRpcs.Any(r => r.method == method && r.args.Select(a => a.ToString()).SequenceEqual(args.Select(a => a.ToString())));
-
-        private static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.02f) =>
-            Assert.True(Vector3.Distance(expected, actual) < tolerance, $"expected {expected}, got {actual}");
 
         [Fact]
         public void TricycleRollsByItsAgentRingsDivesAndGivesTheAgentBack()

@@ -39,11 +39,6 @@ namespace RepoOmniPossession.Tests
 
         private static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);
 
-        private Vector3 CameraForward => Flat(level.Camera.transform.forward).normalized;
-
-        private static void Near(Vector3 expected, Vector3 actual, float within = 0.01f) =>
-            Assert.True(Vector3.Distance(expected, actual) <= within, $"expected {expected}, got {actual}");
-
         [Fact]
         public void WalkSprintAndCrawlAlongTheCameraAndExitRestores()
         {
@@ -58,20 +53,20 @@ namespace RepoOmniPossession.Tests
             Assert.False(body.isKinematic);
             var agent = go.GetComponent<NavMeshAgent>();
             level.Frames(1);
-            Vector3 start = body.position, fwd = CameraForward;
+            Vector3 start = body.position, fwd = Heading;
 
             // The base goes 0.65 ahead of the body; the agent then moves it by the velocity the controller gave it.
             level.Frames(1, KeyCode.W);
-            Near(start + fwd * (0.65f + 3.8f * Time.deltaTime), go.transform.position);
+            Near(start + fwd * (0.65f + 3.8f * Time.deltaTime), go.transform.position, 0.01f);
             Assert.Equal("Roam", State(s));
             Assert.Equal(3.8f, agent.speed, 2);
             Assert.Equal(3.8f, s.enemy.Rigidbody.overrideFollowPositionSpeed, 2);
-            Near(fwd, F<Quaternion>(s, "rotationTarget") * Vector3.forward);
+            Near(fwd, F<Quaternion>(s, "rotationTarget") * Vector3.forward, 0.01f);
             level.Frames(29, KeyCode.W);
             Assert.InRange(Vector3.Dot(body.position - start, fwd), 1.6f, 2.1f);
             level.Frames(1);
             Assert.Equal("Wander", State(s));
-            Near(Flat(body.position), Flat(go.transform.position));
+            Near(Flat(body.position), Flat(go.transform.position), 0.01f);
 
             level.Frames(5, KeyCode.LeftShift, KeyCode.W);
             Assert.Equal("CeilingLookAround", State(s));
@@ -82,7 +77,7 @@ namespace RepoOmniPossession.Tests
 
             Vector3 before = body.position, left = -Flat(level.Camera.transform.right).normalized;
             level.Frames(1, KeyCode.LeftControl, KeyCode.A);
-            Near(before + left * (0.6f + 1.8f * Time.deltaTime), go.transform.position);
+            Near(before + left * (0.6f + 1.8f * Time.deltaTime), go.transform.position, 0.01f);
             Assert.Equal(1.8f, agent.speed, 2);
             Assert.True(F<float>(s, "tongueAttackCrouchTimer") >= 0.25f);
             Assert.True(F<bool>(s, "lookUnderRigidbodyOverride"));
@@ -99,10 +94,10 @@ namespace RepoOmniPossession.Tests
         public void SpaceJumpsAlongTheAimAndFClimbsToTheCeilingAndDrops()
         {
             Drive();
-            Vector3 start = body.position, fwd = CameraForward;
+            Vector3 start = body.position, fwd = Heading;
             level.Frames(1, KeyCode.Space);
             Assert.Equal("JumpCharge", State(s));
-            Near(start + fwd * 3.5f, F<Vector3>(s, "jumpTargetPosition"));
+            Near(start + fwd * 3.5f, F<Vector3>(s, "jumpTargetPosition"), 0.01f);
             Assert.True(s.enemy.Jump.jumpingDelay);
             Assert.Equal(EnemyJump.JumpingDelayType.Auto, s.enemy.Jump.jumpingDelayType);
             float top = 0f;
@@ -141,7 +136,7 @@ namespace RepoOmniPossession.Tests
             level.Frames(40);
             Assert.Equal("Hold", State(s));
             Assert.Equal(2, F<int>(s, "tongueCommandState"));
-            Near(s.mouthTransform.position, other.transform.position);
+            Near(s.mouthTransform.position, other.transform.position, 0.01f);
             level.Frames(1, KeyCode.Q);
             Assert.Equal("Wander", State(s));
             Assert.Null(Level.Field(s, "playerTarget"));
@@ -155,7 +150,7 @@ namespace RepoOmniPossession.Tests
             Assert.Same(crate, Level.Field(s, "tonguePhysObjectTarget"));
             level.Frames(25);
             Assert.Equal("PhysObjGrip", State(s));
-            Near(s.mouthTransform.position + s.mouthTransform.forward, crate.transform.position);
+            Near(s.mouthTransform.position + s.mouthTransform.forward, crate.transform.position, 0.01f);
             level.Frames(1, KeyCode.Q);
             Assert.Equal("Wander", State(s));
             Assert.Null(Level.Field(s, "tonguePhysObjectTarget"));
@@ -173,7 +168,7 @@ namespace RepoOmniPossession.Tests
             Vector3 held = other.transform.position;
             level.Frames(20, KeyCode.W);
             Assert.True(Vector3.Distance(held, other.transform.position) > 0.5f);
-            Near(s.mouthTransform.position, other.transform.position);
+            Near(s.mouthTransform.position, other.transform.position, 0.01f);
             level.Frames(1, KeyCode.Mouse1);
             Assert.Equal("DefensiveShake", State(s));
             level.Frames(1);
@@ -211,11 +206,11 @@ namespace RepoOmniPossession.Tests
         public void RightClickPunchesAheadAndEKicksOrEjectsTheRider()
         {
             GameObject go = Drive();
-            Vector3 start = body.position, fwd = CameraForward;
+            Vector3 start = body.position, fwd = Heading;
             level.Frames(1, KeyCode.Mouse1);
             Assert.Equal("FrontPunchWindUp", State(s));
-            Near(start + fwd * 3.5f, go.transform.position);
-            Near(fwd, F<Vector3>(s, "frontPunchDirection"));
+            Near(start + fwd * 3.5f, go.transform.position, 0.01f);
+            Near(fwd, F<Vector3>(s, "frontPunchDirection"), 0.01f);
             Assert.Null(Level.Field(s, "playerTarget"));
             level.Frames(25);
             Assert.Equal("FrontPunchAttack", State(s));
@@ -306,7 +301,7 @@ namespace RepoOmniPossession.Tests
             level.Frames(1, KeyCode.D);
             Assert.Equal("Roam", State(s));
             Assert.True(Vector3.Dot(Flat(body.velocity), right) > 0f);
-            Near(Flat(body.position) + right * 2f, Flat(F<Vector3>(s, "ceilingPoint")));
+            Near(Flat(body.position) + right * 2f, Flat(F<Vector3>(s, "ceilingPoint")), 0.01f);
             level.Frames(29, KeyCode.D);
             Assert.True(Vector3.Dot(body.position - start, right) > 1f);
             Assert.Equal(start.y, body.position.y, 2);
