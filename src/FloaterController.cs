@@ -111,6 +111,7 @@ namespace RepoOmniPossession
                 if (postAttackTimer <= 0f) {
                     // Not skipped as a repeat, because the last state sent was Attack.
                     SendStateRPC("Idle");
+                    isCharging = false;
                 }
                 floater.SendMessage("FloatingAnimation", SendMessageOptions.DontRequireReceiver);
             }
@@ -215,6 +216,8 @@ namespace RepoOmniPossession
                 var prop = agent.GetType().GetProperty("enabled");
                 prop?.SetValue(agent, true);
             }
+            Component? healthBar = floater.GetComponent("EnemyHealthBar");
+            if (healthBar != null) healthBar.GetType().GetProperty("enabled")?.SetValue(healthBar, true);
         }
         
         private void SendStateRPC(string stateName)

@@ -341,8 +341,8 @@ namespace RepoOmniPossession
             if (!OmniPossessionManager.HasEffectiveControl) return true;
             if (OmniPossessionManager.CurrentEnemyObject == null
                 || OmniPossessionManager.CurrentEnemyObject != __instance.gameObject) return true;
-            // When jumps are allowed, or a charge the player started ends, the vanilla JumpStart runs unchanged.
-            if (SnatcherController.AllowJump || __instance.currentState == EnemySnatcher.State.JumpCharge) return true;
+            // When jumps are allowed, the vanilla JumpStart runs unchanged.
+            if (SnatcherController.AllowJump) return true;
 
             return false;
         }

@@ -43,6 +43,7 @@ public class EnemySnatcher : MonoBehaviour
     private PhysGrabObject tonguePhysObjectTarget;
     private Vector3 jumpStartPosition, jumpTargetPosition;
     private float jumpLaunchUp, jumpLaunchSide, jumpLandHurtCooldownTimer;
+    private Vector3? jumpLaunch;
     private State jumpReturnState = State.Wander;
     private float tongueAttackCrouchTimer, mainAttackTimer, mainAttackCooldownTimer, tongueAttackRecoveryTimer, attackPauseTimer, frontPunchCooldownTimer, backKickCooldownTimer;
     private Vector3 frontPunchDirection;
@@ -112,12 +113,14 @@ public class EnemySnatcher : MonoBehaviour
         if (loopRoamSingOverrideTimer > 0f) loopRoamSingOverrideTimer -= Time.deltaTime;
     }
     // The body climbs to hang 2 below the ceiling point once the charge is over, stays there while attached
-    // (dropping after the minimum stay), and falls again otherwise.
+    // (dropping after the minimum stay), and falls again otherwise. Attached, it no longer follows the enemy's
+    // transform: its velocity across the ceiling is the ceiling movement's.
     private void CeilingStateTick()
     {
         Rigidbody body = enemy.Rigidbody.rb;
         Vector3 hang = ceilingPoint + Vector3.down * 2f;
         body.useGravity = ceilingState != CeilingState.GoingUp && ceilingState != CeilingState.Attached;
+        enemy.Rigidbody.followTarget = ceilingState == CeilingState.Attached ? null : transform;
         if (ceilingState == CeilingState.GoingUp && currentState != State.JumpCharge)
         {
             body.velocity = Vector3.zero;
@@ -205,7 +208,7 @@ public class EnemySnatcher : MonoBehaviour
                 tonguePhysObjectTarget = null;
                 UpdateState(tongueReleaseNextState);
                 break;
-            case State.JumpCharge: JumpStart(); break;
+            case State.JumpCharge: if (jumpLaunch.HasValue) JumpLaunch(); else UpdateState(jumpReturnState); break;
             case State.JumpInAir: case State.CeilingFall:
                 if (Physics.Raycast(enemy.Rigidbody.rb.position + Vector3.up * 0.1f, Vector3.down, 0.2f, LayerMask.GetMask("Default"))) UpdateState(currentState == State.JumpInAir ? State.JumpLand : State.Wander);
                 break;
@@ -250,7 +253,22 @@ public class EnemySnatcher : MonoBehaviour
         jumpTargetPosition = _target;
         stateTimerMax = _delay;
         UpdateState(State.JumpCharge);
+        jumpLaunch = null;
+        JumpStart();
         return true;
+    }
+    // The launch when the charge ends: the agent goes ahead to the landing spot, the body leaves upward and
+    // follows it across.
+    private void JumpLaunch()
+    {
+        Rigidbody body = enemy.Rigidbody.rb;
+        Vector3 across = jumpTargetPosition - body.position;
+        across.y = 0f;
+        transform.position = new Vector3(jumpTargetPosition.x, transform.position.y, jumpTargetPosition.z);
+        enemy.Rigidbody.OverrideFollowPosition(1f, Mathf.Max(3f, across.magnitude));
+        body.AddForce(Vector3.up * jumpLaunch.Value.y, ForceMode.Impulse);
+        jumpLaunch = null;
+        UpdateState(State.JumpInAir);
     }
     private void RiderEjectKick() { mountingRider = null; UpdateState(State.BackKickAttack); }
     private bool MountingRiderClaimed() => mountingRider != null;
@@ -275,7 +293,7 @@ public class EnemySnatcher : MonoBehaviour
     private void TongueCommandRelease() { tongueCommandState = 0; }
     private void ReleaseGrabbedPlayer() { playerTarget = null; }
     private void FullPhysicsReset() { }
-    private void RigidbodyFollowTargetReset() { }
+    private void RigidbodyFollowTargetReset() { enemy.Rigidbody.followTarget = transform; }
     private void LookUnderRigidbodyOverride() { lookUnderRigidbodyOverride = true; }
     private void LookUnderMovement() { }
     private void CeilingStateSet(CeilingState _state) { ceilingState = _state; }
@@ -296,15 +314,11 @@ public class EnemySnatcher : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void JumpStart()
     {
-        // The launch: the agent goes ahead to the landing spot, the body leaves upward and follows it across.
-        Rigidbody body = enemy.Rigidbody.rb;
-        Vector3 across = jumpTargetPosition - body.position;
+        // The set-up, from SetStateJumpCharge: the path ahead is checked and the launch kept for the charge's end.
+        Vector3 across = jumpTargetPosition - enemy.Rigidbody.rb.position;
         across.y = 0f;
         if (!RecoveryJumpPathClear(across.normalized, jumpLaunchUp, jumpLaunchSide, out Vector3 force)) { UpdateState(jumpReturnState); return; }
-        transform.position = new Vector3(jumpTargetPosition.x, transform.position.y, jumpTargetPosition.z);
-        enemy.Rigidbody.OverrideFollowPosition(1f, Mathf.Max(3f, across.magnitude));
-        body.AddForce(Vector3.up * force.y, ForceMode.Impulse);
-        UpdateState(State.JumpInAir);
+        jumpLaunch = force;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RotationTrackPlayer() { if (playerTarget != null) rotationTarget = Quaternion.LookRotation(playerTarget.transform.position - transform.position); }

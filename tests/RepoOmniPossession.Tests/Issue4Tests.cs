@@ -115,16 +115,20 @@ namespace RepoOmniPossession.Tests
             Assert.Equal(EnemyFloater.State.DelayAttack, floater.currentState);
             level.Frames(5);
             Assert.Equal(EnemyFloater.State.Attack, floater.currentState);
-            // A charge begun while the 2 s run outlasts them: its release starts the next delay.
+            // A charge pressed while the 2 s run is dropped when they end: its release starts no delay.
             level.Frames(1, KeyCode.Mouse0);
             Assert.Equal(EnemyFloater.State.ChargeAttack, floater.currentState);
-            level.Frames(110, KeyCode.Mouse0);
-            Assert.Equal(EnemyFloater.State.ChargeAttack, floater.currentState);
-            level.Frames(15, KeyCode.Mouse0);
+            level.Frames(125, KeyCode.Mouse0);
             Assert.Equal(EnemyFloater.State.Idle, floater.currentState);
             level.Frames(1);
+            Assert.Equal(EnemyFloater.State.Idle, floater.currentState);
+            level.Frames(1, KeyCode.Mouse0);
+            Assert.Equal(EnemyFloater.State.ChargeAttack, floater.currentState);
+            level.Frames(1);
             Assert.Equal(EnemyFloater.State.DelayAttack, floater.currentState);
+            Assert.False(floater.GetComponent<EnemyHealthBar>().enabled);
             Exit();
+            Assert.True(floater.GetComponent<EnemyHealthBar>().enabled);
             Assert.False(floater.GetComponent<Rigidbody>().isKinematic);
             Assert.True(floater.GetComponent<NavMeshAgent>().enabled);
             Assert.Equal(0f, floater.transform.position.y, 3);

@@ -279,11 +279,14 @@ namespace RepoOmniPossession.Tests
             Assert.Equal(own, F<Quaternion>(s, "rotationTarget"));
             Assert.NotEqual(others, F<Quaternion>(free, "rotationTarget"));
 
-            string before = State(s);
-            Call(s, "JumpStart");
+            // A jump charged outside the controller's own call reaches JumpStart skipped: nothing launches.
+            Call(s, "SetStateJumpCharge", body.position + Heading * 3.5f, 0.1f);
             Call(free, "JumpStart");
-            Assert.Equal(before, State(s));
-            Assert.Equal("JumpInAir", State(free));
+            Assert.Equal("JumpCharge", State(s));
+            Assert.NotNull(F<Vector3?>(free, "jumpLaunch"));
+            for (int i = 0; i < 30; i++) { level.Frames(1); Assert.Equal(0f, body.position.y, 2); }
+            string before = State(s);
+            Assert.Equal("Wander", before);
             Call(s, "OnVision");
             Call(free, "OnVision");
             Assert.Equal(before, State(s));
@@ -305,10 +308,16 @@ namespace RepoOmniPossession.Tests
             level.Frames(29, KeyCode.D);
             Assert.True(Vector3.Dot(body.position - start, right) > 1f);
             Assert.Equal(start.y, body.position.y, 2);
-            level.Frames(1, KeyCode.LeftShift, KeyCode.D);
+            Near(right * 5.5f, Flat(body.velocity));
+            level.Frames(10, KeyCode.LeftShift, KeyCode.D);
             Assert.Equal("CeilingLookAround", State(s));
+            Near(right * 7.425f, Flat(body.velocity));
             level.Frames(1);
             Assert.Equal("Wander", State(s));
+            level.Frames(30);
+            Vector3 rest = body.position;
+            level.Frames(10);
+            Near(rest, body.position, 0.001f);
 
             Call(s, "CeilingDrop");
             level.Frames(120);
