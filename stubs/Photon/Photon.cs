@@ -34,6 +34,7 @@ namespace Photon.Realtime
         public bool SetCustomProperties(Hashtable propertiesToSet)
         {
             foreach (var kv in propertiesToSet) CustomProperties[kv.Key] = kv.Value;
+            Pun.PhotonNetwork.RpcSent?.Invoke("SetCustomProperties " + this + " (" + string.Join(", ", propertiesToSet.Select(kv => kv.Key + " = " + kv.Value)) + ")");
             return true;
         }
         public override string ToString() => "#" + ActorNumber + " " + NickName;
@@ -60,7 +61,8 @@ namespace Photon.Pun
         public static Player MasterClient { get; private set; } = LocalPlayer;
         public static Player[] PlayerList { get; private set; } = { LocalPlayer };
         public static bool IsMasterClient => LocalPlayer == MasterClient;
-        // Every RPC sent, for the host's trace: view ID, method, target, arguments.
+        // Every RPC sent: view ID, method, target, arguments; and for the host's trace a line for each RPC sent
+        // and each player's properties set.
         public static readonly List<(int viewId, string method, RpcTarget target, object[] args)> SentRpcs = new();
         public static Action<string> RpcSent;
 

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RepoOmniPossession.Tests
 {
-    public class Issue4Tests : Driving
+    public class BangBeamerFloaterBowtieBirthdayBoyAnimalTests : Driving
     {
         [Fact]
         public void BangWalksOntoAStepLightsTheFuseTalksAndTurnsWithTheCamera()

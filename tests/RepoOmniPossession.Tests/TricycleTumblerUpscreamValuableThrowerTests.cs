@@ -8,7 +8,7 @@ using Xunit;
 
 namespace RepoOmniPossession.Tests
 {
-    public class Issue6Tests : Driving
+    public class TricycleTumblerUpscreamValuableThrowerTests : Driving
     {
         // Something to hit: a collider with a health that takes Damage(float) and a free body.
         private static EnemyHealth Target(Vector3 at, float mass = 1f)

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace RepoOmniPossession.Tests
 {
-    public class Issue8Tests : Driving
+    public class SnatcherTests : Driving
     {
         private EnemySnatcher s;
         private Rigidbody body;

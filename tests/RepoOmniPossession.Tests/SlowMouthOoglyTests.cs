@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RepoOmniPossession.Tests
 {
-    public class Issue7Tests : Driving
+    public class SlowMouthOoglyTests : Driving
     {
         private static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z).normalized;
         private Vector3 CamForward => level.Camera.transform.forward;

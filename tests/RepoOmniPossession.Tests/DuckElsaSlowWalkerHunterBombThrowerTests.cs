@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RepoOmniPossession.Tests
 {
-    public class Issue3Tests : Driving
+    public class DuckElsaSlowWalkerHunterBombThrowerTests : Driving
     {
         // Distance covered along the camera's flat heading; the sideways part stays nil.
         private float Along(Vector3 from, Vector3 to, Vector3 heading)

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RepoOmniPossession.Tests
 {
-    public class Issue5Tests : Driving
+    public class HeadGrabberHeartHuggerHiddenShadowSpinnyTickTests : Driving
     {
         // Moved `dist` (±2 %) along the camera's flat heading `dir`.
         private static void Moved(Vector3 from, Vector3 to, Vector3 dir, float dist)
