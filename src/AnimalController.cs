@@ -23,11 +23,17 @@ namespace RepoOmniPossession
         private Dictionary<string, object> nativeStates = new Dictionary<string, object>();
         private FieldInfo currentStateField;
         private float havocTimer = 0f;
+        /// <summary>
+        /// Time left for the Jump/Leap or PlayerNotice state just set; WreakHavoc, Roam and Idle
+        /// are not written over it until it runs out.
+        /// </summary>
+        private float actionTimer = 0f;
 
         public void OnEnter(GameObject enemyObject)
         {
             animal = enemyObject.GetComponent<EnemyAnimal>();
             havocTimer = 0f;
+            actionTimer = 0f;
             
             BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
             currentStateField = typeof(EnemyAnimal).GetField("currentState", flags);
@@ -81,6 +87,7 @@ namespace RepoOmniPossession
 
             float targetSpeed = 0f;
             float forwardSpeed = 6f;
+            if (actionTimer > 0f) actionTimer -= Time.deltaTime;
 
             if (Input.GetMouseButtonDown(0)) // Wreak Havoc
             {
@@ -94,13 +101,14 @@ namespace RepoOmniPossession
             {
                 // The enum may name this move Jump or Leap; if it has neither, the key does
                 // nothing.
-                if (nativeStates.ContainsKey("jump")) SetAnimalState("Jump");
-                else if (nativeStates.ContainsKey("leap")) SetAnimalState("Leap");
+                if (nativeStates.ContainsKey("jump")) { SetAnimalState("Jump"); actionTimer = 1f; }
+                else if (nativeStates.ContainsKey("leap")) { SetAnimalState("Leap"); actionTimer = 1f; }
             }
 
             if (Input.GetMouseButtonDown(1)) // Player Notice
             {
                 SetAnimalState("PlayerNotice");
+                actionTimer = 1f;
             }
 
             if (havocTimer > 0f)
@@ -122,9 +130,10 @@ namespace RepoOmniPossession
                     }
                 }
                 animal.transform.position = targetPos;
-                // Re-sent every frame of the charge. SetAnimalState returns early when the state
-                // is already current, so no RPC goes out.
-                if (!Input.GetKeyDown(KeyCode.Space) && !Input.GetMouseButtonDown(1)) SetAnimalState("WreakHavoc");
+                // Re-sent every frame of the charge outside a jump's or notice's second.
+                // SetAnimalState returns early when the state is already current, so no RPC goes
+                // out.
+                if (actionTimer <= 0f) SetAnimalState("WreakHavoc");
             }
             else if (inputDir.magnitude > 0.1f)
             {
@@ -140,9 +149,9 @@ namespace RepoOmniPossession
                     }
                 }
                 animal.transform.position = targetPos;
-                if (!Input.GetKeyDown(KeyCode.Space) && !Input.GetMouseButtonDown(1)) SetAnimalState("Roam");
+                if (actionTimer <= 0f) SetAnimalState("Roam");
             }
-            else if (!Input.GetKeyDown(KeyCode.Space) && !Input.GetMouseButtonDown(1))
+            else if (actionTimer <= 0f)
             {
                 SetAnimalState("Idle");
             }

@@ -72,6 +72,8 @@ namespace RepoOmniPossession
             // Uses the agent's configured speed even though the agent is disabled. Falls back to
             // 3.5 when there is no agent or its speed is zero or negative.
             float speed = (navAgent != null && navAgent.speed > 0) ? navAgent.speed : 3.5f;
+            // Once the fuse is lit, Move and Idle no longer replace the Fuse state.
+            bool fuseLit = (bool)(typeof(EnemyBang).GetField("fuseActive", flags)?.GetValue(bang) ?? false);
             
             if (inputDir.magnitude > 0.1f)
             {
@@ -83,9 +85,9 @@ namespace RepoOmniPossession
                         targetPos.y = hit.point.y;
                 }
                 bang.transform.position = targetPos;
-                SetBangState("Move");
+                if (!fuseLit) SetBangState("Move");
             }
-            else
+            else if (!fuseLit)
             {
                 SetBangState("Idle");
             }

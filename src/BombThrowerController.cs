@@ -157,12 +157,12 @@ namespace RepoOmniPossession
             var agent = bombEnemy.GetComponent<UnityEngine.AI.NavMeshAgent>();
             if (agent != null)
             {
-                agent.enabled = true;
                 // Hands turning back to the agent. The navmesh snap that follows only moves the
-                // enemy if a point lies within 5 units.
+                // enemy if a point lies within 5 units; the agent is enabled after it.
                 agent.updateRotation = true;
                 if (UnityEngine.AI.NavMesh.SamplePosition(bombEnemy.transform.position, out UnityEngine.AI.NavMeshHit hit, 5f, UnityEngine.AI.NavMesh.AllAreas))
                     bombEnemy.transform.position = hit.position;
+                agent.enabled = true;
             }
         }
 

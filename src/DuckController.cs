@@ -61,6 +61,9 @@ namespace RepoOmniPossession
         private const float FlySprintSpeed = 11.5f;
 
         private bool originalMasterClientState;
+        // The unit's spawn timer as OnEnter found it, put back by OnExit.
+        private object spawnedTimerParent;
+        private float originalSpawnedTimer;
 
         public void OnEnter(GameObject enemyObject)
         {
@@ -120,6 +123,8 @@ namespace RepoOmniPossession
                         PropertyInfo spawnedTimerField = parent.GetType().GetProperty("SpawnedTimer", BindingFlags.Public | BindingFlags.Instance);
                         if (spawnedTimerField != null)
                         {
+                            spawnedTimerParent = parent;
+                            originalSpawnedTimer = (float)spawnedTimerField.GetValue(parent);
                             spawnedTimerField.SetValue(parent, float.PositiveInfinity);
                         }
                     }
@@ -511,6 +516,7 @@ namespace RepoOmniPossession
             {
                 masterClientField.SetValue(enemyBase, originalMasterClientState);
             }
+            spawnedTimerParent?.GetType().GetProperty("SpawnedTimer", BindingFlags.Public | BindingFlags.Instance)?.SetValue(spawnedTimerParent, originalSpawnedTimer);
 
             if (enemyRbComp != null)
             {

@@ -29,6 +29,11 @@ namespace RepoOmniPossession
         private BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
         private bool isHeadGrabbed = false;
+        /// <summary>
+        /// Time left for the Attack, IdleBreaker, GrabHead or ReleaseHead state just set; Roam,
+        /// RoamFast and Idle are not written over it until it runs out.
+        /// </summary>
+        private float actionTimer = 0f;
 
         public void OnEnter(GameObject enemyObject)
         {
@@ -104,6 +109,7 @@ namespace RepoOmniPossession
             float speed = agent != null && agent.speed > 0 ? agent.speed : CameraRadius;
             // Sprint is 2.5 times the base speed, e.g. agent speed 2 gives 5 units per second.
             float targetSpeed = sprint ? speed * 2.5f : speed;
+            if (actionTimer > 0f) actionTimer -= Time.deltaTime;
 
             if (moveDir.magnitude > 0.1f)
             {
@@ -118,9 +124,9 @@ namespace RepoOmniPossession
                     if (hit.transform.root != headGrabber.transform.root && !hit.collider.isTrigger) nextPos.y = hit.point.y;
                 }
                 headGrabber.transform.position = nextPos;
-                SetHeadGrabberState(sprint ? "RoamFast" : "Roam");
+                if (actionTimer <= 0f) SetHeadGrabberState(sprint ? "RoamFast" : "Roam");
             }
-            else
+            else if (actionTimer <= 0f)
             {
                 SetHeadGrabberState("Idle");
             }
@@ -153,6 +159,7 @@ namespace RepoOmniPossession
                     headGrabber.SendMessage("AttackSetRPC", type, SendMessageOptions.DontRequireReceiver);
                 }
                 SetHeadGrabberState("Attack");
+                actionTimer = 1f;
             }
 
             // Idle Breaker (Right Click)
@@ -171,6 +178,7 @@ namespace RepoOmniPossession
                     headGrabber.SendMessage("IdleBreakerSetRPC", type, SendMessageOptions.DontRequireReceiver);
                 }
                 SetHeadGrabberState("IdleBreaker");
+                actionTimer = 1f;
             }
 
             // Grab / Release Head (E)
@@ -192,6 +200,7 @@ namespace RepoOmniPossession
                         headGrabber.SendMessage("UpdateHeadTargetActiveRPC", false, SendMessageOptions.DontRequireReceiver);
                     }
                     SetHeadGrabberState("ReleaseHead");
+                    actionTimer = 1f;
                 }
                 else
                 {
@@ -233,6 +242,7 @@ namespace RepoOmniPossession
                                 headGrabber.SendMessage("UpdateHeadTargetActiveRPC", true, SendMessageOptions.DontRequireReceiver);
                             }
                             SetHeadGrabberState("GrabHead");
+                            actionTimer = 1f;
                         }
                     }
                 }
@@ -316,8 +326,8 @@ namespace RepoOmniPossession
                 if (pv != null && SemiFunc.IsMultiplayer())
                 {
                     OmniPossessionManager.IsModSendingRPC = true;
-                    // Roam or Idle is set every frame, so this RPC goes out every frame whether
-                    // the state changed or not.
+                    // Roam or Idle is set every frame outside an action's second, so this RPC
+                    // goes out every frame whether the state changed or not.
                     pv.RPC("UpdateStateRPC", RpcTarget.All, new object[] { stateVal });
                     OmniPossessionManager.IsModSendingRPC = false;
                 }

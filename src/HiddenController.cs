@@ -22,8 +22,8 @@ namespace RepoOmniPossession
         private BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
         /// <summary>
-        /// Counts down the one-second window after a grab. While it is above zero, Roam and Idle
-        /// are not written, so they can't replace PlayerPickup.
+        /// Counts down the one-second window after a grab or a release. While it is above zero,
+        /// Roam and Idle are not written, so they can't replace PlayerPickup or PlayerRelease.
         /// </summary>
         private float grabTransitionTimer = 0f;
 
@@ -71,12 +71,12 @@ namespace RepoOmniPossession
                 moveDir = (camForward.normalized * v + camRight.normalized * h).normalized;
             }
 
-            // Runs before the movement code, so on the frame it expires PlayerMove is already set
-            // and the checks below see it.
+            // Runs before the movement code, so on the frame the pickup window expires PlayerMove
+            // is already set and the checks below see it.
             if (grabTransitionTimer > 0f)
             {
                 grabTransitionTimer -= Time.deltaTime;
-                if (grabTransitionTimer <= 0f)
+                if (grabTransitionTimer <= 0f && GetCurrentStateName() == "playerpickup")
                 {
                     SetHiddenState("PlayerMove");
                 }
@@ -115,7 +115,8 @@ namespace RepoOmniPossession
             // Left Click: Grab
             if (Input.GetMouseButtonDown(0) && grabTransitionTimer <= 0f && GetCurrentStateName() != "playermove")
             {
-                // Grabbing is allowed only when not carrying and outside the pickup window.
+                // Grabbing is allowed only when not carrying and outside the pickup or release
+                // window.
                 TryGrabPlayer();
             }
 
@@ -123,7 +124,9 @@ namespace RepoOmniPossession
             if ((Input.GetMouseButtonDown(1) || Input.GetKeyDown(KeyCode.Space)) && GetCurrentStateName() == "playermove")
             {
                 // Release works only while carrying, and right click and Space do the same thing.
+                // PlayerRelease then holds for the same one-second window as the pickup.
                 SetHiddenState("PlayerRelease");
+                grabTransitionTimer = 1.0f;
             }
         }
 

@@ -180,7 +180,10 @@ namespace RepoOmniPossession
                 if (currentStateField != null && nativeStates.TryGetValue("roam", out roamState))
                 {
                     object curState = currentStateField.GetValue(hunter);
-                    if (!curState.Equals(roamState)) SetHunterStateWithImpulse("Roam");
+                    // Not while aiming or while the last shot's line still shows, so Aim and
+                    // Shoot are not cancelled by walking.
+                    bool shotShowing = (bool)(lineRendererActiveField?.GetValue(hunter) ?? false);
+                    if (!curState.Equals(roamState) && !Input.GetMouseButton(1) && !shotShowing) SetHunterStateWithImpulse("Roam");
                 }
             }
             else
@@ -443,6 +446,7 @@ namespace RepoOmniPossession
                     {
                         if (hit.collider == null || hit.collider.isTrigger) continue;
                         if (unitRoot != null && hit.collider.transform.IsChildOf(unitRoot)) continue;
+                        if (hit.collider.gameObject == OmniPossessionManager.LocalPlayerObject) continue;
                         // The ray starts at the camera, which can sit up to 3.5 units behind the
                         // gun, so hits that are not ahead of the gun are rejected.
                         if (Vector3.Dot(aimDir, hit.point - gunAim) < 0.05f) continue;
@@ -503,9 +507,9 @@ namespace RepoOmniPossession
             {
                 hunter.hurtCollider.hasCustomRaycastPosition = false;
                 hunter.hurtCollider.transform.position = lazyTarget;
-                // Rotation is skipped when the target is at the gun tip, to avoid a zero look
-                // direction.
-                if ((lazyTarget - gunTip).sqrMagnitude > 0.001f)
+                // Rotation is skipped when the target is at the gun's aim point, to avoid a zero
+                // look direction.
+                if ((lazyTarget - gunAim).sqrMagnitude > 0.001f)
                 {
                     hunter.hurtCollider.transform.rotation = Quaternion.LookRotation((lazyTarget - gunAim).normalized);
                 }

@@ -23,6 +23,7 @@ namespace RepoOmniPossession
         // Caching local player components for perfect restoration
         public static GameObject LocalPlayerObject = null;
         public static List<Behaviour> DisabledPlayerBehaviours = new List<Behaviour>();
+        public static List<Renderer> HiddenPlayerRenderers = new List<Renderer>();
         public static Camera MainCamera = null;
         public static Transform OriginalCamParent = null;
 
@@ -181,10 +182,12 @@ namespace RepoOmniPossession
                 OriginalPlayerPos = LocalPlayerObject.transform.position;
                 OriginalPlayerRot = LocalPlayerObject.transform.rotation;
 
-                // Passing true also includes inactive children, so renderers that are switched off
-                // at entry are switched on again at exit.
+                // Passing true also includes inactive children. Only the renderers that were on
+                // are recorded, so exit switches on just those.
+                HiddenPlayerRenderers.Clear();
                 foreach (var r in LocalPlayerObject.GetComponentsInChildren<Renderer>(true))
                 {
+                    if (r.enabled) HiddenPlayerRenderers.Add(r);
                     r.enabled = false;
                 }
 
@@ -286,10 +289,11 @@ namespace RepoOmniPossession
                 LocalPlayerObject.transform.position = OriginalPlayerPos;
                 LocalPlayerObject.transform.rotation = OriginalPlayerRot;
 
-                foreach (var r in LocalPlayerObject.GetComponentsInChildren<Renderer>(true))
+                foreach (var r in HiddenPlayerRenderers)
                 {
-                    r.enabled = true;
+                    if (r != null) r.enabled = true;
                 }
+                HiddenPlayerRenderers.Clear();
 
                 var rb = LocalPlayerObject.GetComponent<Rigidbody>();
                 if (rb != null)

@@ -179,12 +179,15 @@ namespace RepoOmniPossession
             // radius.
             Vector3 attackPoint = shadow.transform.position + shadow.transform.forward * 2.0f + Vector3.up * 1.0f;
             Collider[] hits = Physics.OverlapSphere(attackPoint, radius);
+            HashSet<Transform> struck = new HashSet<Transform>();
             
             foreach (var hit in hits)
             {
-                // Skips the shadow itself and the local player.
+                // Skips the shadow itself and the local player, and a unit already struck through
+                // another of its colliders.
                 if (hit.transform.root == shadow.transform.root) continue;
                 if (OmniPossessionManager.LocalPlayerObject != null && hit.transform.root == OmniPossessionManager.LocalPlayerObject.transform.root) continue;
+                if (!struck.Add(hit.transform.root)) continue;
                 
                 bool isPlayer = hit.GetComponentInParent<PlayerAvatar>() != null;
 

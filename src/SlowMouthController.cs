@@ -55,6 +55,9 @@ namespace RepoOmniPossession
         /// </summary>
         private Dictionary<string, object> nativeStates = new Dictionary<string, object>();
         private bool originalMasterClientState;
+        // The unit's spawn timer as OnEnter found it, put back by OnExit.
+        private object spawnedTimerParent;
+        private float originalSpawnedTimer;
         private float customHeightOffset = 1.0f;
         private float attackFlightTimer = 0f;
         private Vector3 cachedHostWorldPos = Vector3.zero;
@@ -140,6 +143,7 @@ namespace RepoOmniPossession
                         PropertyInfo p_spawnedTimer = parent.GetType().GetProperty("SpawnedTimer", BindingFlags.Instance | BindingFlags.Public);
                         // Positive infinity stays infinite under any subtraction, so this value
                         // cannot count down while possessed.
+                        if (p_spawnedTimer != null) { spawnedTimerParent = parent; originalSpawnedTimer = (float)p_spawnedTimer.GetValue(parent); }
                         p_spawnedTimer?.SetValue(parent, float.PositiveInfinity);
                     }
                 }
@@ -320,7 +324,7 @@ namespace RepoOmniPossession
                 SetSlowMouthState("Idle");
                 state = "idle";
             }
-            else if (state == "detach")
+            else if (state == "detatch")
             {
                 PerformSafeDetach();
                 return;
@@ -1014,7 +1018,7 @@ namespace RepoOmniPossession
 
             string state = GetCurrentStateName();
             // Detach counts as attached, so the camera does not turn the monster during it.
-            bool isAttached = (state == "attack" || state == "attached" || state == "puke" || state == "detach");
+            bool isAttached = (state == "attack" || state == "attached" || state == "puke" || state == "detatch");
 
             if (!isAttached)
             {
@@ -1060,7 +1064,7 @@ namespace RepoOmniPossession
             string state = GetCurrentStateName();
 
             // Detaches first so no jaw pieces stay on the host after exit.
-            if (state == "attack" || state == "attached" || state == "puke" || state == "detach")
+            if (state == "attack" || state == "attached" || state == "puke" || state == "detatch")
             {
                 PerformSafeDetach();
             }
@@ -1079,6 +1083,7 @@ namespace RepoOmniPossession
             {
                 f_masterClient.SetValue(enemyBase, originalMasterClientState);
             }
+            spawnedTimerParent?.GetType().GetProperty("SpawnedTimer", BindingFlags.Instance | BindingFlags.Public)?.SetValue(spawnedTimerParent, originalSpawnedTimer);
 
             if (slowMouth.enemyRigidbody != null)
             {

@@ -42,6 +42,9 @@ namespace RepoOmniPossession
         
         private System.Reflection.FieldInfo masterClientField;
         private bool originalMasterClientState = false;
+        // The unit's spawn timer as OnEnter found it, put back by OnExit.
+        private object spawnedTimerParent;
+        private float originalSpawnedTimer;
         private bool isGallopHurtEnabled = false;
 
         // ---------------- REFLECTION FIELDS & METHODS ----------------
@@ -518,6 +521,7 @@ namespace RepoOmniPossession
                     if (parentObj != null)
                     {
                         PropertyInfo pSpawnedTimer = parentObj.GetType().GetProperty("SpawnedTimer", BindingFlags.Instance | BindingFlags.Public);
+                        if (pSpawnedTimer != null) { spawnedTimerParent = parentObj; originalSpawnedTimer = (float)pSpawnedTimer.GetValue(parentObj, null); }
                         pSpawnedTimer?.SetValue(parentObj, float.PositiveInfinity, null);
                     }
                 }
@@ -2326,6 +2330,7 @@ namespace RepoOmniPossession
             {
                 masterClientField.SetValue(enemyBase, originalMasterClientState);
             }
+            spawnedTimerParent?.GetType().GetProperty("SpawnedTimer", BindingFlags.Instance | BindingFlags.Public)?.SetValue(spawnedTimerParent, originalSpawnedTimer, null);
             SafeToggleHealthBar(true);
         }
 

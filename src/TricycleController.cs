@@ -30,10 +30,14 @@ namespace RepoOmniPossession
         /// </summary>
         private float attackCooldown = 0f;
         private FieldInfo currentStateField;
+        // The agent's acceleration before the 9999 written while possessed, put back by OnExit.
+        private float originalAcceleration;
 
         public void OnEnter(GameObject enemyObject)
         {
             this.tricycle = enemyObject.GetComponent<EnemyTricycle>();
+            NavMeshAgent enterAgent = tricycle.GetComponent<NavMeshAgent>();
+            if (enterAgent != null) originalAcceleration = enterAgent.acceleration;
             currentStateField = typeof(EnemyTricycle).GetField("currentState", flags);
             
             if (currentStateField != null)
@@ -62,9 +66,9 @@ namespace RepoOmniPossession
             {
                 attackCooldown -= Time.deltaTime;
                 
-                // AttackDive sets 2.0, so damage starts after 1 second and then repeats on every
-                // frame until the timer ends, hitting anything still in the sphere each frame.
-                if (currentModState == "attackdive" && attackCooldown <= 1.0f)
+                // AttackDive sets 2.0, so the dive strikes once, on the frame the timer passes 1
+                // second, hitting what is in the sphere then.
+                if (currentModState == "attackdive" && attackCooldown <= 1.0f && attackCooldown + Time.deltaTime > 1.0f)
                 {
                     DamageMonstersInFront(3.5f, 40f, 600f);
                 }
@@ -153,18 +157,20 @@ namespace RepoOmniPossession
 
         /// <summary>
         /// Hits everything in a sphere centred 2 units ahead of and 1 above the tricycle, except
-        /// its own and the local player's colliders. Each collider calls the first parent behaviour
+        /// its own and the local player's colliders. Each unit struck calls the first parent behaviour
         /// with a public Damage or Hurt method, passing damage as the only argument.
         /// </summary>
         private void DamageMonstersInFront(float radius, float damage, float knockback)
         {
             Vector3 impactPos = tricycle.transform.position + (tricycle.transform.forward * 2.0f) + Vector3.up * 1.0f;
             Collider[] hitCols = Physics.OverlapSphere(impactPos, radius);
+            HashSet<Transform> struck = new HashSet<Transform>();
             foreach (var col in hitCols)
             {
-                // Ignore Tricycle and local player colliders
+                // Ignore Tricycle and local player colliders, and a unit already struck through another collider
                 if (col.transform.root == this.tricycle.transform.root) continue;
                 if (OmniPossessionManager.LocalPlayerObject != null && col.transform.root == OmniPossessionManager.LocalPlayerObject.transform.root) continue;
+                if (!struck.Add(col.transform.root)) continue;
                 
                 bool isPlayer = col.GetComponentInParent<PlayerAvatar>() != null;
                 MonoBehaviour[] behaviours = col.GetComponentsInParent<MonoBehaviour>();
@@ -257,6 +263,7 @@ namespace RepoOmniPossession
             {
                 agent.enabled = true;
                 agent.updateRotation = true;
+                agent.acceleration = originalAcceleration;
             }
         }
     }

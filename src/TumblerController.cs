@@ -19,10 +19,14 @@ namespace RepoOmniPossession
         private FieldInfo currentStateField;
         private FieldInfo lookDirectionField;
         private BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+        // The agent's acceleration before the 9999 written while possessed, put back by OnExit.
+        private float originalAcceleration;
 
         public void OnEnter(GameObject enemyObject)
         {
             tumbler = enemyObject.GetComponent<EnemyTumbler>();
+            NavMeshAgent enterAgent = tumbler.GetComponent<NavMeshAgent>();
+            if (enterAgent != null) originalAcceleration = enterAgent.acceleration;
 
             currentStateField = typeof(EnemyTumbler).GetField("currentState", flags);
             lookDirectionField = typeof(EnemyTumbler).GetField("lookDirection", flags);
@@ -132,10 +136,12 @@ namespace RepoOmniPossession
             // forward.
             Vector3 attackPos = tumbler.transform.position + (tumbler.transform.forward * 1.5f) + (Vector3.up * 1.0f);
             Collider[] colliders = Physics.OverlapSphere(attackPos, radius);
+            HashSet<Transform> struck = new HashSet<Transform>();
             foreach (Collider col in colliders)
             {
                 if (col.transform.root == tumbler.transform.root) continue;
                 if (OmniPossessionManager.LocalPlayerObject != null && col.transform.root == OmniPossessionManager.LocalPlayerObject.transform.root) continue; // Skip local player only
+                if (!struck.Add(col.transform.root)) continue; // A unit is struck once, however many colliders it has
 
                 bool isPlayer = col.GetComponentInParent<PlayerAvatar>() != null;
                 var comps = col.GetComponentsInParent<MonoBehaviour>();
@@ -238,6 +244,7 @@ namespace RepoOmniPossession
                 // Handing rotation back to the agent lets normal pathing turn the body again.
                 agent.enabled = true;
                 agent.updateRotation = true;
+                agent.acceleration = originalAcceleration;
             }
         }
     }

@@ -27,10 +27,14 @@ namespace RepoOmniPossession
         private Dictionary<string, object> nativeStates = new Dictionary<string, object>();
         private float actionCooldown = 0f;
         private float pickupTimeout = 0f;
+        // The agent's acceleration before the 9999 written while possessed, put back by OnExit.
+        private float originalAcceleration;
 
         public void OnEnter(GameObject enemyObject)
         {
             thrower = enemyObject.GetComponent<EnemyValuableThrower>();
+            NavMeshAgent enterAgent = thrower.GetComponent<NavMeshAgent>();
+            if (enterAgent != null) originalAcceleration = enterAgent.acceleration;
             
             currentStateField = typeof(EnemyValuableThrower).GetField("currentState", flags);
             playerTargetField = typeof(EnemyValuableThrower).GetField("playerTarget", flags);
@@ -402,6 +406,7 @@ namespace RepoOmniPossession
             {
                 agent.enabled = true;
                 agent.updateRotation = true;
+                agent.acceleration = originalAcceleration;
             }
         }
     }

@@ -26,7 +26,8 @@ namespace RepoOmniPossession.Tests
             Assert.Equal(0.1f, bang.fuseLerp);
             level.Frames(1, KeyCode.Mouse1);
             Assert.True(bang.talkBreaker);
-            Assert.Equal(EnemyBang.State.Idle, bang.currentState);
+            level.Frames(10, KeyCode.W);
+            Assert.Equal(EnemyBang.State.Fuse, bang.currentState);
             level.Mouse(2f, 0f);
             level.Frames(10);
             Assert.Equal(250f, bang.transform.eulerAngles.y, 2);
@@ -203,6 +204,7 @@ namespace RepoOmniPossession.Tests
             Assert.Equal(EnemyAnimal.State.Roam, animal.currentState);
             Assert.Equal(6f, anim.GetFloat("Speed"));
             level.Frames(1, KeyCode.Space, KeyCode.W);
+            level.Frames(55, KeyCode.W);
             Assert.Equal(EnemyAnimal.State.Leap, animal.currentState);
             level.Frames(1, KeyCode.Mouse1);
             Assert.Equal(EnemyAnimal.State.PlayerNotice, animal.currentState);

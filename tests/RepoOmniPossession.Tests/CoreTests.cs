@@ -47,6 +47,9 @@ namespace RepoOmniPossession.Tests
             Assert.DoesNotContain(EngineHost.GuiTexts, t => t.Contains("Gnome") || t.Contains("Robe") || t.Contains("Runner"));
             var cam = level.Camera.transform;
             Vector3 camLocal = cam.localPosition;
+            var hidden = new GameObject("Hidden part");
+            hidden.transform.SetParent(level.Player.transform, false);
+            hidden.AddComponent<MeshRenderer>().enabled = false;
             GameObject bang = Possess("Bang");
             Assert.Same(level.Enemies["Bang"], bang);
             Assert.Null(cam.parent);
@@ -62,7 +65,7 @@ namespace RepoOmniPossession.Tests
             Assert.Same(level.Player.transform, cam.parent);
             Assert.Equal(camLocal, cam.localPosition);
             Assert.Same(cam, UnityEngine.Object.FindObjectOfType<AudioListener>().transform);
-            Assert.All(level.Player.GetComponentsInChildren<Renderer>(true), r => Assert.True(r.enabled));
+            Assert.All(level.Player.GetComponentsInChildren<Renderer>(true), r => Assert.Equal(r.gameObject != hidden, r.enabled));
             Assert.True(level.Player.GetComponent<PlayerController>().enabled);
             Assert.False(level.Player.GetComponent<Rigidbody>().isKinematic);
             Assert.False(level.Avatar.playerHealth.godMode);

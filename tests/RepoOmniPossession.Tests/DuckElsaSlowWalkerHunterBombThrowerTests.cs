@@ -1,4 +1,5 @@
 // Duck, Elsa, SlowWalker, Hunter and BombThrower possessed from the panel and driven with the host's input.
+using System.Linq;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.AI;
@@ -181,7 +182,7 @@ namespace RepoOmniPossession.Tests
         [Fact]
         public void HunterWalksAimsShootsInvestigatesAndLeaves()
         {
-            Open("Hunter");
+            Open(true, "Hunter");
             GameObject go = Possess("Hunter");
             var hunter = go.GetComponent<EnemyHunter>();
             EnemyRigidbody body = hunter.enemy.Rigidbody;
@@ -196,6 +197,10 @@ namespace RepoOmniPossession.Tests
             Assert.Equal(EnemyHunter.State.Idle, hunter.currentState);
             level.Frames(1, KeyCode.Mouse1);
             Assert.Equal(EnemyHunter.State.Aim, hunter.currentState);
+            int sent = PhotonNetwork.SentRpcs.Count;
+            level.Frames(5, KeyCode.W, KeyCode.Mouse1);
+            Assert.Equal(EnemyHunter.State.Aim, hunter.currentState);
+            Assert.DoesNotContain(PhotonNetwork.SentRpcs.Skip(sent), r => r.args[0].ToString() == "Roam");
 
             level.Mouse(10f / 3.5f, 10f / 3.5f);
             level.Frames(1);
@@ -209,6 +214,8 @@ namespace RepoOmniPossession.Tests
             Assert.Equal(hunter.investigatePoint, hunter.lastShotPosition);
             Assert.True(Vector3.Distance(hunter.investigatePoint, hunter.hurtCollider.transform.position) < 0.001f);
             Assert.True(hunter.shootFast);
+            level.Frames(5, KeyCode.W);
+            Assert.Equal(EnemyHunter.State.Shoot, hunter.currentState);
             level.Frames(1, KeyCode.E);
             Assert.Equal(EnemyHunter.State.Investigate, hunter.currentState);
             level.Frames(1, KeyCode.R);

@@ -79,7 +79,9 @@ namespace RepoOmniPossession.Tests
             level.Frames(1, KeyCode.Mouse1);
             Assert.Equal("IdleBreaker", State(hg));
             Assert.InRange(hg.idleBreakerType, 0, 2);
-            level.Frames(1);
+            level.Frames(55, KeyCode.W);
+            Assert.Equal("IdleBreaker", State(hg));
+            level.Frames(6);
             Assert.Equal("Idle", State(hg));
 
             level.Mouse(2f, 0f);
@@ -183,7 +185,9 @@ namespace RepoOmniPossession.Tests
             Assert.Equal("PlayerMove", State(hid));
             level.Frames(1, KeyCode.Space);
             Assert.Equal("PlayerRelease", State(hid));
-            level.Frames(1);
+            level.Frames(55, KeyCode.W);
+            Assert.Equal("PlayerRelease", State(hid));
+            level.Frames(6);
             Assert.Equal("Idle", State(hid));
 
             level.Mouse(-2f, 0f);
@@ -213,6 +217,9 @@ namespace RepoOmniPossession.Tests
             var crate = new GameObject("Crate");
             crate.transform.position = go.transform.position + go.transform.forward * 2f + Vector3.up * 0.5f;
             crate.AddComponent<BoxCollider>();
+            var part = new GameObject("Crate part");
+            part.transform.SetParent(crate.transform, false);
+            part.AddComponent<BoxCollider>();
             crate.AddComponent<Rigidbody>();
             var health = crate.AddComponent<EnemyHealth>();
             level.Frames(1, KeyCode.Mouse0);

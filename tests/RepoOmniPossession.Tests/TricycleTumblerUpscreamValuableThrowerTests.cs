@@ -16,6 +16,9 @@ namespace RepoOmniPossession.Tests
             var go = new GameObject("Target");
             go.transform.position = at;
             go.AddComponent<SphereCollider>().radius = 0.3f;
+            var part = new GameObject("Part");
+            part.transform.SetParent(go.transform, false);
+            part.AddComponent<SphereCollider>().radius = 0.3f;
             var body = go.AddComponent<Rigidbody>();
             body.useGravity = false;
             body.mass = mass;
@@ -52,7 +55,7 @@ namespace RepoOmniPossession.Tests
             level.Frames(90);
             Assert.Equal(EnemyTricycle.State.Idle, tricycle.currentState);
 
-            // The dive: locked still for 2 s, and its last second hits what is ahead of the body every frame.
+            // The dive: locked still for 2 s, striking once what is ahead of the body after 1 s.
             EnemyHealth target = Target(tricycle.transform.position + tricycle.transform.forward * 2.5f + Vector3.up, 1e5f);
             Vector3 at = tricycle.transform.position;
             level.Frames(1, KeyCode.Mouse0, KeyCode.W);
@@ -61,7 +64,7 @@ namespace RepoOmniPossession.Tests
             Assert.Equal(100, target.health);
             level.Frames(60, KeyCode.W);
             Assert.Equal(at, tricycle.transform.position);
-            Assert.InRange(target.health, 100 - 40 * 61, 100 - 40 * 59);
+            Assert.Equal(100 - 40, target.health);
             Assert.True(Vector3.Dot(target.GetComponent<Rigidbody>().velocity.normalized, tricycle.transform.forward) > 0.9f);
             Assert.True(Sent("SetStateRPC", 3));
             level.Frames(2, KeyCode.W);
