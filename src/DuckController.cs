@@ -63,6 +63,7 @@ namespace RepoOmniPossession
         private bool originalMasterClientState;
         // The unit's spawn timer as OnEnter found it, put back by OnExit.
         private object spawnedTimerParent;
+        private PropertyInfo spawnedTimerProperty;
         private float originalSpawnedTimer;
 
         public void OnEnter(GameObject enemyObject)
@@ -124,6 +125,7 @@ namespace RepoOmniPossession
                         if (spawnedTimerField != null)
                         {
                             spawnedTimerParent = parent;
+                            spawnedTimerProperty = spawnedTimerField;
                             originalSpawnedTimer = (float)spawnedTimerField.GetValue(parent);
                             spawnedTimerField.SetValue(parent, float.PositiveInfinity);
                         }
@@ -516,7 +518,7 @@ namespace RepoOmniPossession
             {
                 masterClientField.SetValue(enemyBase, originalMasterClientState);
             }
-            spawnedTimerParent?.GetType().GetProperty("SpawnedTimer", BindingFlags.Public | BindingFlags.Instance)?.SetValue(spawnedTimerParent, originalSpawnedTimer);
+            spawnedTimerProperty?.SetValue(spawnedTimerParent, originalSpawnedTimer);
 
             if (enemyRbComp != null)
             {

@@ -366,7 +366,6 @@ namespace RepoOmniPossession
                 ? hunter.gunAimTransform.position
                 : ((hunter.enemy != null && hunter.enemy.CenterTransform != null) ? hunter.enemy.CenterTransform.position : hunter.transform.position + Vector3.up * 1.2f);
 
-            Vector3 gunTip = hunter.gunTipTransform != null ? hunter.gunTipTransform.position : gunAim;
             Vector3 aimDir = aimSource.forward;
             // This is the default target if nothing is hit: 50 units along the camera's forward.
             Vector3 lazyTarget = gunAim + aimDir * 50f;

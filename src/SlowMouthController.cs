@@ -57,6 +57,7 @@ namespace RepoOmniPossession
         private bool originalMasterClientState;
         // The unit's spawn timer as OnEnter found it, put back by OnExit.
         private object spawnedTimerParent;
+        private PropertyInfo spawnedTimerProperty;
         private float originalSpawnedTimer;
         private float customHeightOffset = 1.0f;
         private float attackFlightTimer = 0f;
@@ -143,7 +144,7 @@ namespace RepoOmniPossession
                         PropertyInfo p_spawnedTimer = parent.GetType().GetProperty("SpawnedTimer", BindingFlags.Instance | BindingFlags.Public);
                         // Positive infinity stays infinite under any subtraction, so this value
                         // cannot count down while possessed.
-                        if (p_spawnedTimer != null) { spawnedTimerParent = parent; originalSpawnedTimer = (float)p_spawnedTimer.GetValue(parent); }
+                        if (p_spawnedTimer != null) { spawnedTimerParent = parent; spawnedTimerProperty = p_spawnedTimer; originalSpawnedTimer = (float)p_spawnedTimer.GetValue(parent); }
                         p_spawnedTimer?.SetValue(parent, float.PositiveInfinity);
                     }
                 }
@@ -1083,7 +1084,7 @@ namespace RepoOmniPossession
             {
                 f_masterClient.SetValue(enemyBase, originalMasterClientState);
             }
-            spawnedTimerParent?.GetType().GetProperty("SpawnedTimer", BindingFlags.Instance | BindingFlags.Public)?.SetValue(spawnedTimerParent, originalSpawnedTimer);
+            spawnedTimerProperty?.SetValue(spawnedTimerParent, originalSpawnedTimer);
 
             if (slowMouth.enemyRigidbody != null)
             {

@@ -44,6 +44,7 @@ namespace RepoOmniPossession
         private bool originalMasterClientState = false;
         // The unit's spawn timer as OnEnter found it, put back by OnExit.
         private object spawnedTimerParent;
+        private PropertyInfo spawnedTimerProperty;
         private float originalSpawnedTimer;
         private bool isGallopHurtEnabled = false;
 
@@ -521,7 +522,7 @@ namespace RepoOmniPossession
                     if (parentObj != null)
                     {
                         PropertyInfo pSpawnedTimer = parentObj.GetType().GetProperty("SpawnedTimer", BindingFlags.Instance | BindingFlags.Public);
-                        if (pSpawnedTimer != null) { spawnedTimerParent = parentObj; originalSpawnedTimer = (float)pSpawnedTimer.GetValue(parentObj, null); }
+                        if (pSpawnedTimer != null) { spawnedTimerParent = parentObj; spawnedTimerProperty = pSpawnedTimer; originalSpawnedTimer = (float)pSpawnedTimer.GetValue(parentObj, null); }
                         pSpawnedTimer?.SetValue(parentObj, float.PositiveInfinity, null);
                     }
                 }
@@ -2330,7 +2331,7 @@ namespace RepoOmniPossession
             {
                 masterClientField.SetValue(enemyBase, originalMasterClientState);
             }
-            spawnedTimerParent?.GetType().GetProperty("SpawnedTimer", BindingFlags.Instance | BindingFlags.Public)?.SetValue(spawnedTimerParent, originalSpawnedTimer, null);
+            spawnedTimerProperty?.SetValue(spawnedTimerParent, originalSpawnedTimer, null);
             SafeToggleHealthBar(true);
         }
 

@@ -9,7 +9,6 @@ public class EnemyHunter : MonoBehaviour
     public Enemy enemy;
     public Transform verticalAimTransform;
     public Transform gunAimTransform;
-    public Transform gunTipTransform;
     public HurtCollider hurtCollider;
     public State currentState;
     public bool stateImpulse;

@@ -1,5 +1,5 @@
-// The hunter's unit as HunterController expects it: an Animator on it, the aim chain (vertical aim → gun aim →
-// gun tip), an inactive hurt collider, and a body (EnemyRigidbody) beside it that follows its transform.
+// The hunter's unit as HunterController expects it: an Animator on it, the aim chain (vertical aim → gun aim), an
+// inactive hurt collider, and a body (EnemyRigidbody) beside it that follows its transform.
 using UnityEngine;
 
 namespace Host
@@ -14,7 +14,6 @@ namespace Host
             Transform Part(string name, Transform parent, Vector3 at) { var t = new GameObject(name).transform; t.SetParent(parent, false); t.localPosition = at; return t; }
             hunter.verticalAimTransform = Part("Vertical Aim", go.transform, new Vector3(0f, 1.4f, 0f));
             hunter.gunAimTransform = Part("Gun Aim", hunter.verticalAimTransform, new Vector3(0f, 0f, 0.3f));
-            hunter.gunTipTransform = Part("Gun Tip", hunter.gunAimTransform, new Vector3(0f, 0f, 0.6f));
             var hurt = Part("Hurt Collider", go.transform, Vector3.zero).gameObject;
             hunter.hurtCollider = hurt.AddComponent<HurtCollider>();
             hurt.SetActive(false);
