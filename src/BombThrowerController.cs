@@ -29,12 +29,12 @@ namespace RepoOmniPossession
         {
             bombEnemy = enemyObject.GetComponent<EnemyBombThrower>();
             
-            var fields = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public;
-            updateStateMethod = typeof(EnemyBombThrower).GetMethod("UpdateState", fields);
-            headGrownSetMethod = typeof(EnemyBombThrower).GetMethod("HeadGrownSet", fields);
-            currentStateField = typeof(EnemyBombThrower).GetField("currentState", fields);
-            headGrownField = typeof(EnemyBombThrower).GetField("headGrown", fields);
-            playerTargetField = typeof(EnemyBombThrower).GetField("playerTarget", fields);
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public;
+            updateStateMethod = typeof(EnemyBombThrower).GetMethod("UpdateState", flags);
+            headGrownSetMethod = typeof(EnemyBombThrower).GetMethod("HeadGrownSet", flags);
+            currentStateField = typeof(EnemyBombThrower).GetField("currentState", flags);
+            headGrownField = typeof(EnemyBombThrower).GetField("headGrown", flags);
+            playerTargetField = typeof(EnemyBombThrower).GetField("playerTarget", flags);
 
             Rigidbody rb = bombEnemy.GetComponent<Rigidbody>();
             if (rb != null) rb.isKinematic = true;

@@ -25,15 +25,15 @@ namespace RepoOmniPossession
         {
             bowtie = enemyObject.GetComponent<EnemyBowtie>();
             
-            var fields = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public;
-            updateStateMethod = typeof(EnemyBowtie).GetMethod("UpdateState", fields);
-            playerTargetField = typeof(EnemyBowtie).GetField("playerTarget", fields);
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public;
+            updateStateMethod = typeof(EnemyBowtie).GetMethod("UpdateState", flags);
+            playerTargetField = typeof(EnemyBowtie).GetField("playerTarget", flags);
             // Each field tries two candidate names, and the first one found is used.
-            leaveSpeedField = typeof(EnemyBowtie).GetField("leaveSpeed", fields) ?? typeof(EnemyBowtie).GetField("speedLeave", fields);
+            leaveSpeedField = typeof(EnemyBowtie).GetField("leaveSpeed", flags) ?? typeof(EnemyBowtie).GetField("speedLeave", flags);
             
             // Cleared so a collider from an earlier possession is never reused.
             cachedHurtCollider = null;
-            FieldInfo hurtField = typeof(EnemyBowtie).GetField("hurtColliderLeave", fields) ?? typeof(EnemyBowtie).GetField("leaveCollider", fields);
+            FieldInfo hurtField = typeof(EnemyBowtie).GetField("hurtColliderLeave", flags) ?? typeof(EnemyBowtie).GetField("leaveCollider", flags);
 
             if (hurtField != null)
             {

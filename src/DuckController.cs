@@ -121,13 +121,13 @@ namespace RepoOmniPossession
                     var parent = enemyParentField.GetValue(enemyBase);
                     if (parent != null)
                     {
-                        PropertyInfo spawnedTimerField = parent.GetType().GetProperty("SpawnedTimer", BindingFlags.Public | BindingFlags.Instance);
-                        if (spawnedTimerField != null)
+                        PropertyInfo spawnedTimerProp = parent.GetType().GetProperty("SpawnedTimer", BindingFlags.Public | BindingFlags.Instance);
+                        if (spawnedTimerProp != null)
                         {
                             spawnedTimerParent = parent;
-                            spawnedTimerProperty = spawnedTimerField;
-                            originalSpawnedTimer = (float)spawnedTimerField.GetValue(parent);
-                            spawnedTimerField.SetValue(parent, float.PositiveInfinity);
+                            spawnedTimerProperty = spawnedTimerProp;
+                            originalSpawnedTimer = (float)spawnedTimerProp.GetValue(parent);
+                            spawnedTimerProp.SetValue(parent, float.PositiveInfinity);
                         }
                     }
                 }
@@ -375,9 +375,9 @@ namespace RepoOmniPossession
                 SetDuckState("ChaseTowards");
 
                 Vector3 attackDir;
-                bool usingCamera = Mathf.Abs(rightInput) > 0.01f || Mathf.Abs(forwardInput) > 0.01f || Mathf.Abs(vertInput) > 0.01f;
+                bool hasDirectionInput = Mathf.Abs(rightInput) > 0.01f || Mathf.Abs(forwardInput) > 0.01f || Mathf.Abs(vertInput) > 0.01f;
 
-                if (usingCamera)
+                if (hasDirectionInput)
                 {
                     // W alone, or no key at all, follows the full camera forward including pitch.
                     // Any other mix is combined: S alone gives -camForward and D alone gives

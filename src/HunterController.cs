@@ -368,7 +368,7 @@ namespace RepoOmniPossession
 
             Vector3 aimDir = aimSource.forward;
             // This is the default target if nothing is hit: 50 units along the camera's forward.
-            Vector3 lazyTarget = gunAim + aimDir * 50f;
+            Vector3 targetPoint = gunAim + aimDir * 50f;
 
             Collider hitLocal = null;
             Transform targetPlayerTransform = null;
@@ -397,7 +397,7 @@ namespace RepoOmniPossession
                     {
                         bestLocalSphereDist = distToClosest;
                         hitLocal = col;
-                        lazyTarget = col.bounds.center;
+                        targetPoint = col.bounds.center;
                     }
                 }
             }
@@ -434,7 +434,7 @@ namespace RepoOmniPossession
                 if (bestSphereCol != null)
                 {
                     hitLocal = bestSphereCol;
-                    lazyTarget = bestSpherePoint;
+                    targetPoint = bestSpherePoint;
                 }
                 else
                 {
@@ -455,7 +455,7 @@ namespace RepoOmniPossession
                             hitLocal = hit.collider;
                             // The target is pulled 0.1 back along the aim so it sits just in front
                             // of the surface.
-                            lazyTarget = hit.point - aimDir * 0.1f;
+                            targetPoint = hit.point - aimDir * 0.1f;
                         }
                     }
                 }
@@ -469,7 +469,7 @@ namespace RepoOmniPossession
                 if (pa != null) targetPlayerTransform = pa.transform;
             }
 
-            invPointField?.SetValue(hunter, lazyTarget);
+            invPointField?.SetValue(hunter, targetPoint);
             shootFastField?.SetValue(hunter, true);
             invHasTransField?.SetValue(hunter, false);
             // The shot count is reset so the Shoot state starts a new burst.
@@ -492,32 +492,32 @@ namespace RepoOmniPossession
             if (photonView != null && SemiFunc.IsMultiplayer())
             {
                 OmniPossessionManager.IsModSendingRPC = true;
-                photonView.RPC("ShootRPC", RpcTarget.All, lazyTarget);
+                photonView.RPC("ShootRPC", RpcTarget.All, targetPoint);
                 OmniPossessionManager.IsModSendingRPC = false;
             }
             else
             {
                 // Offline, ShootRPC is called directly with an empty PhotonMessageInfo.
-                m_shootRpc?.Invoke(hunter, new object[] { lazyTarget, default(PhotonMessageInfo) });
+                m_shootRpc?.Invoke(hunter, new object[] { targetPoint, default(PhotonMessageInfo) });
             }
 
             // Place the hurt collider at the target point.
             if (hunter.hurtCollider != null)
             {
                 hunter.hurtCollider.hasCustomRaycastPosition = false;
-                hunter.hurtCollider.transform.position = lazyTarget;
+                hunter.hurtCollider.transform.position = targetPoint;
                 // Rotation is skipped when the target is at the gun's aim point, to avoid a zero
                 // look direction.
-                if ((lazyTarget - gunAim).sqrMagnitude > 0.001f)
+                if ((targetPoint - gunAim).sqrMagnitude > 0.001f)
                 {
-                    hunter.hurtCollider.transform.rotation = Quaternion.LookRotation((lazyTarget - gunAim).normalized);
+                    hunter.hurtCollider.transform.rotation = Quaternion.LookRotation((targetPoint - gunAim).normalized);
                 }
             }
 
             // Damage and knockback to the local hit target.
             if (hitLocal != null && (unitRoot == null || !hitLocal.transform.IsChildOf(unitRoot)))
             {
-                Vector3 impactDir = (lazyTarget - gunAim).normalized;
+                Vector3 impactDir = (targetPoint - gunAim).normalized;
                 // If the target coincides with the gun, the camera direction is used.
                 if (impactDir.sqrMagnitude < 0.01f) impactDir = aimDir;
 

@@ -127,13 +127,13 @@ namespace RepoOmniPossession
                      
                      if (timer <= 0f)
                      {
-                         // Finish the transformation by forcing the small idle state
+                         // Finish the transformation by forcing the idle state of the new size
                          try {
                              // Parse ignores case. Any failure is swallowed and the state stays
                              // put. Because the timer keeps falling below zero, the switch is
                              // tried again every frame.
-                             object smallVal = Enum.Parse(stateField.FieldType, state.ToString() == "TransformBigToSmall" ? "IdleSmall" : "LookUnderBig", true);
-                             stateField.SetValue(__instance, smallVal);
+                             object finalState = Enum.Parse(stateField.FieldType, state.ToString() == "TransformBigToSmall" ? "IdleSmall" : "LookUnderBig", true);
+                             stateField.SetValue(__instance, finalState);
                              
                              FieldInfo impField = t.GetField("stateImpulse", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                              impField?.SetValue(__instance, true);
@@ -144,7 +144,7 @@ namespace RepoOmniPossession
                              if (pView != null && SemiFunc.IsMultiplayer())
                              {
                                  OmniPossessionManager.IsModSendingRPC = true;
-                                 pView.RPC("UpdateStateRPC", RpcTarget.All, smallVal);
+                                 pView.RPC("UpdateStateRPC", RpcTarget.All, finalState);
                                  OmniPossessionManager.IsModSendingRPC = false;
                              }
                          } catch {}

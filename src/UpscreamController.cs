@@ -441,8 +441,8 @@ namespace RepoOmniPossession
             if (upscream.headIdleTransform != null && hasCachedHeadRot)
             {
                 // We apply pitch and yaw. We add a slight offset factor (0.7f) to match head aiming.
-                Quaternion overridenLocalRot = Quaternion.Euler(OmniPossessionManager.CameraPitch * 0.7f, OmniPossessionManager.CameraYaw, 0f);
-                upscream.headIdleTransform.rotation = overridenLocalRot;
+                Quaternion headRot = Quaternion.Euler(OmniPossessionManager.CameraPitch * 0.7f, OmniPossessionManager.CameraYaw, 0f);
+                upscream.headIdleTransform.rotation = headRot;
             }
 
             Vector3 aimTarget = GetActualPosition() + Vector3.up * 1.2f;
