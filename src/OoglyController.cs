@@ -609,10 +609,10 @@ namespace RepoOmniPossession
 
             float bestEnemyDot = 0.78f;
             Enemy[] allEnemies = UnityEngine.Object.FindObjectsOfType<Enemy>();
-            foreach (var no in allEnemies)
+            foreach (var enemy in allEnemies)
             {
-                if (no == null || no == enemyBase || !no.gameObject.activeInHierarchy) continue;
-                Vector3 tPos = GetEnemyPosition(no);
+                if (enemy == null || enemy == enemyBase || !enemy.gameObject.activeInHierarchy) continue;
+                Vector3 tPos = GetEnemyPosition(enemy);
                 float dist = Vector3.Distance(oogPos, tPos);
                 if (dist > 12.0f) continue;
                 if (Physics.Linecast(oogPos, tPos, oogly.environmentMask, QueryTriggerInteraction.Ignore)) continue;
@@ -622,7 +622,7 @@ namespace RepoOmniPossession
                 if (dot > bestEnemyDot)
                 {
                     bestEnemyDot = dot;
-                    bestEnemy = no;
+                    bestEnemy = enemy;
                 }
             }
 
@@ -703,10 +703,10 @@ namespace RepoOmniPossession
                     hitPlayer = p;
                     return true;
                 }
-                Enemy no = c.GetComponentInParent<Enemy>();
-                if (no != null && no != enemyBase)
+                Enemy enemy = c.GetComponentInParent<Enemy>();
+                if (enemy != null && enemy != enemyBase)
                 {
-                    hitEnemy = no;
+                    hitEnemy = enemy;
                     return true;
                 }
             }
@@ -950,7 +950,7 @@ namespace RepoOmniPossession
                     else if (ps.Length == 2)
                     {
                         // When the blend parameter has no default, 0.2 is passed.
-                        object blend = ps[1].HasDefaultValue ? ps[1].DefaultValue : (object)0.2f;
+                        object blend = ps[1].HasDefaultValue ? ps[1].DefaultValue : 0.2f;
                         setPose.Invoke(poseAnimator, new object[] { poseName, blend });
                     }
                 }

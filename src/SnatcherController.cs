@@ -539,8 +539,8 @@ namespace RepoOmniPossession
                 // The ceiling state is cleared before the physics resets.
                 if (GetCeilingStateInt(snatcher) != 0 && t_CeilingState != null && m_CeilingStateSet != null)
                 {
-                    object dropState = Enum.ToObject(t_CeilingState, 0); // CeilingState.None = 0
-                    SafeInvoke(m_CeilingStateSet, snatcher, dropState);
+                    object noneState = Enum.ToObject(t_CeilingState, 0); // CeilingState.None = 0
+                    SafeInvoke(m_CeilingStateSet, snatcher, noneState);
                 }
                 
                 SafeInvoke(m_CeilingRotationReset, snatcher);
@@ -977,8 +977,7 @@ namespace RepoOmniPossession
             if ((currentState == EnemySnatcher.State.FrontPunchWindUp || currentState == EnemySnatcher.State.FrontPunchAttack) && 
                 f_playerTarget?.GetValue(snatcher) == null && enemyRbComp != null)
             {
-                Vector3 safeWindUpPos = enemyRbComp.transform.position;
-                snatcher.transform.position = safeWindUpPos + (PossessedAimDirection * 3f);
+                snatcher.transform.position = enemyRbComp.transform.position + (PossessedAimDirection * 3f);
             }
             else if (currentState == EnemySnatcher.State.CeilingFall || currentState == EnemySnatcher.State.JumpLand || currentState == EnemySnatcher.State.FrontPunchCommit || climbing)
             {
@@ -1079,9 +1078,8 @@ namespace RepoOmniPossession
                     Vector3 navHorizontalPos = rb.position + (moveDir * 2f);
                     Vector3 targetCeilXZ = new Vector3(navHorizontalPos.x, targetCeilingPoint.y, navHorizontalPos.z);
                     
-                    Vector3 scanStart = navHorizontalPos;
                     Vector3 foundCeil;
-                    if (TryFindCleanCeilingPoint(scanStart, snatcherRootTransform, snatcher.ceilingMaximumHeight, out foundCeil))
+                    if (TryFindCleanCeilingPoint(navHorizontalPos, snatcherRootTransform, snatcher.ceilingMaximumHeight, out foundCeil))
                     {
                         targetCeilXZ = foundCeil;
                     }
@@ -1985,8 +1983,8 @@ namespace RepoOmniPossession
                 // The score is the better of two alignments, the camera ray and the flat aim from
                 // the mouth, both as cosines.
                 Vector3 crosshairDir = (pCenter - camTrans.position).normalized;
-                Vector3 dist = d > 0.01f ? (pCenter - mouthOrigin) / d : PossessedAimDirection;
-                float score = Mathf.Max(Vector3.Dot(camTrans.forward, crosshairDir), Vector3.Dot(PossessedAimDirection, dist));
+                Vector3 mouthDir = d > 0.01f ? (pCenter - mouthOrigin) / d : PossessedAimDirection;
+                float score = Mathf.Max(Vector3.Dot(camTrans.forward, crosshairDir), Vector3.Dot(PossessedAimDirection, mouthDir));
                 // Close players get a looser cone. The threshold rises from 0.35 at 0 to 0.8 at
                 // 2.2 and beyond. Example: 1.1 → 0.575.
                 float threshold = d < 2.2f ? Mathf.Lerp(0.35f, 0.8f, d / 2.2f) : 0.8f;
@@ -2282,8 +2280,8 @@ namespace RepoOmniPossession
             {
                 if (GetCeilingStateInt(snatcher) != 0 && t_CeilingState != null && m_CeilingStateSet != null)
                 {
-                    object dropState = Enum.ToObject(t_CeilingState, 0); // CeilingState.None = 0
-                    SafeInvoke(m_CeilingStateSet, snatcher, dropState);
+                    object noneState = Enum.ToObject(t_CeilingState, 0); // CeilingState.None = 0
+                    SafeInvoke(m_CeilingStateSet, snatcher, noneState);
                 }
                 
                 SafeInvoke(m_CeilingRotationReset, snatcher);
