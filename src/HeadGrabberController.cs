@@ -275,7 +275,7 @@ namespace RepoOmniPossession
                 if (centerField != null)
                 {
                     Transform ct = centerField.GetValue(enemyCore) as Transform;
-                    if (ct != null && ct != null) headGrabberCenter = ct.position;
+                    if (ct != null) headGrabberCenter = ct.position;
                 }
             }
 

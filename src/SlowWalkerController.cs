@@ -45,11 +45,10 @@ namespace RepoOmniPossession
             Rigidbody rb = this.walker.GetComponent<Rigidbody>();
             if (rb != null) rb.isKinematic = true;
 
-            Component healthBar = ((Component)this.walker).GetComponent("EnemyHealthBar");
+            Component healthBar = this.walker.GetComponent("EnemyHealthBar");
             if (healthBar != null)
             {
-                PropertyInfo hp = healthBar.GetType().GetProperty("enabled");
-                hp?.SetValue(healthBar, false);
+                healthBar.GetType().GetProperty("enabled")?.SetValue(healthBar, false);
             }
         }
 
@@ -58,11 +57,10 @@ namespace RepoOmniPossession
             if (this.walker == null) return;
 
             // 1. ФИЗИКА: Убиваем NavMesh
-            Component navAgent = ((Component)this.walker).GetComponent("UnityEngine.AI.NavMeshAgent") ?? ((Component)this.walker).GetComponent("NavMeshAgent");
+            Component navAgent = this.walker.GetComponent("UnityEngine.AI.NavMeshAgent") ?? this.walker.GetComponent("NavMeshAgent");
             if (navAgent != null)
             {
-                PropertyInfo enP = navAgent.GetType().GetProperty("enabled");
-                enP?.SetValue(navAgent, false);
+                navAgent.GetType().GetProperty("enabled")?.SetValue(navAgent, false);
             }
 
             // 2. ДВИЖЕНИЕ ОТ КАМЕРЫ
@@ -114,7 +112,7 @@ namespace RepoOmniPossession
             }
 
             // Аниматоры
-            Component animator = ((Component)this.walker).GetComponent("UnityEngine.Animator") ?? ((Component)this.walker).GetComponent("Animator");
+            Component animator = this.walker.GetComponent("UnityEngine.Animator") ?? this.walker.GetComponent("Animator");
             if (animator != null)
             {
                 // Both names are written, so whichever speed parameter the controller defines gets
@@ -191,15 +189,14 @@ namespace RepoOmniPossession
             // The body is made non-kinematic on exit, whatever its state was before entry.
             if (rb != null) rb.isKinematic = false;
 
-            Component healthBar = ((Component)this.walker).GetComponent("EnemyHealthBar");
+            Component healthBar = this.walker.GetComponent("EnemyHealthBar");
             if (healthBar != null)
             {
-                PropertyInfo hp = healthBar.GetType().GetProperty("enabled");
-                hp?.SetValue(healthBar, true);
+                healthBar.GetType().GetProperty("enabled")?.SetValue(healthBar, true);
             }
 
             // Возвращаем навигацию, поставив врага на NavMesh
-            Component navAgent = ((Component)this.walker).GetComponent("UnityEngine.AI.NavMeshAgent") ?? ((Component)this.walker).GetComponent("NavMeshAgent");
+            Component navAgent = this.walker.GetComponent("UnityEngine.AI.NavMeshAgent") ?? this.walker.GetComponent("NavMeshAgent");
             if (navAgent != null)
             {
                 UnityEngine.AI.NavMeshHit hit;
@@ -210,8 +207,7 @@ namespace RepoOmniPossession
                     this.walker.transform.position = hit.position;
                 }
 
-                PropertyInfo enP = navAgent.GetType().GetProperty("enabled");
-                enP?.SetValue(navAgent, true);
+                navAgent.GetType().GetProperty("enabled")?.SetValue(navAgent, true);
             }
         }
 
@@ -222,7 +218,7 @@ namespace RepoOmniPossession
             // Unknown state names send nothing.
             if (this.nativeStates.TryGetValue(stateName.ToLower(), out enumVal))
             {
-                Component photonView = ((Component)this.walker).GetComponent("PhotonView");
+                Component photonView = this.walker.GetComponent("PhotonView");
                 if (photonView != null && this.stateEnumType != null)
                 {
                     MethodInfo rpcMethod = photonView.GetType().GetMethod("RPC", new Type[] { typeof(string), typeof(RpcTarget), typeof(object[]) });

@@ -183,7 +183,7 @@ namespace RepoOmniPossession
                                 thrower.transform.rotation = Quaternion.Slerp(thrower.transform.rotation, Quaternion.LookRotation(moveDir), 15f * Time.deltaTime);
                                 // A non-forced change only sets the enum when it differs and sends
                                 // no RPC.
-                                if (!holdingValuable) ChangeState(isSprinting ? "Roam" : "Roam", false);
+                                if (!holdingValuable) ChangeState("Roam", false);
                             }
                             else
                             {
