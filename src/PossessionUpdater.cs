@@ -55,7 +55,7 @@ namespace RepoOmniPossession
         {
             // This runs before the possession check, so every client moves every player's voice
             // each frame, even while possessing nothing.
-            SyncAllPlayersVoiceOptimized();
+            SyncAllPlayersVoice();
 
             if (!OmniPossessionManager.IsPossessed || OmniPossessionManager.CurrentController == null)
                 return;
@@ -120,31 +120,31 @@ namespace RepoOmniPossession
             Transform unitRoot = GetEnemyUnitRoot(enemyObj);
 
             Quaternion rawRotation = cam.transform.rotation;
-            // backDir is the camera's forward axis. The camera is placed at the view point minus
-            // backDir times the distance.
-            Vector3 backDir = rawRotation * Vector3.forward; // 相机朝向（+Z），相机沿其反方向后退
+            // viewDir is the camera's forward axis. The camera is placed at the view point minus
+            // viewDir times the distance.
+            Vector3 viewDir = rawRotation * Vector3.forward; // 相机朝向（+Z），相机沿其反方向后退
 
             // 相机当前位置
             Vector3 camEyePos = cam.transform.position;
 
             // 1. 计算怪物视觉中心点
             Vector3 monsterCenter = enemyObj.transform.position + Vector3.up * 1.0f;
-            Enemy eReal = enemyObj.GetComponent<Enemy>();
-            if (eReal != null && eReal.CenterTransform != null)
+            Enemy enemy = enemyObj.GetComponent<Enemy>();
+            if (enemy != null && enemy.CenterTransform != null)
             {
-                monsterCenter = eReal.CenterTransform.position;
+                monsterCenter = enemy.CenterTransform.position;
             }
 
             // 计算怪物中心在视线轴上的投影深度。
             // 若直接以 monsterCenter 测量头部高度，而相机被往后推开较远，
             // 相机将从头顶斜视下去，透视失真会导致测不到正确的头顶高度
-            float projDist = Vector3.Dot(monsterCenter - camEyePos, backDir);
+            float projDist = Vector3.Dot(monsterCenter - camEyePos, viewDir);
             // This is the depth of the monster centre along the view axis. A centre 8 m ahead
             // clamps to 6.5, and one behind the camera clamps to 2.
             projDist = Mathf.Clamp(projDist, 2.0f, 6.5f);
 
             // 计算虚拟视轴锚点：将相机的虚拟观察中心对齐到视线轴上，消除透视偏差
-            Vector3 virtualViewPoint = camEyePos + backDir * projDist;
+            Vector3 virtualViewPoint = camEyePos + viewDir * projDist;
 
             EnemyElsa elsa = enemyObj.GetComponent<EnemyElsa>();
             bool isElsa = elsa != null;
@@ -203,7 +203,7 @@ namespace RepoOmniPossession
             // 3. 射线采样 2：从略微抬高的位置，向相机后方发射球体投射检测
             Vector3 cappedEyePos = virtualViewPoint + Vector3.up * Mathf.Min(0.35f, headTopOffset * 0.5f);
 
-            Vector3 castDir = -backDir; // 相机后退方向
+            Vector3 castDir = -viewDir; // 相机后退方向
             float finalMaxDist = projDist;
             bool hitWall = false;
 
@@ -281,7 +281,7 @@ namespace RepoOmniPossession
             Vector3 finalVirtualPoint = virtualViewPoint + Vector3.up * currentHeadLift;
             
             // 7. 沿视线轴向后撤，保证中心点在视轴上
-            cam.transform.position = finalVirtualPoint - backDir * currentCameraDist;
+            cam.transform.position = finalVirtualPoint - viewDir * currentCameraDist;
 
             // 不更改鼠标朝向
             cam.transform.rotation = rawRotation;
@@ -379,7 +379,7 @@ namespace RepoOmniPossession
         }
 
         // 实时检索玩家语音源，并将其移动到被附身怪物的上方
-        private void SyncAllPlayersVoiceOptimized()
+        private void SyncAllPlayersVoice()
         {
             PhotonView[] allViews = Object.FindObjectsOfType<PhotonView>();
             foreach (var view in allViews)

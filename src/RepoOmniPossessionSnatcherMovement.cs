@@ -99,7 +99,7 @@ namespace RepoOmniPossession
             else if (SnatcherController.PossessedIsCrouching)
                 targetSpeed = Mathf.Max(1.8f, es.lookUnderSpeed);
             else
-                targetSpeed = 3.8f;
+                targetSpeed = SnatcherController.WalkSpeed;
 
             // Direction comes from the body's flattened facing, not from the input vector. Raw
             // input is used only when the facing is almost vertical: a horizontal length under
